@@ -101,3 +101,9 @@ public class RestClient
         return reader.ReadToEnd();
     }
 }
+
+public enum HttpVerb
+{
+    GET,
+    POST
+}

@@ -14,14 +14,12 @@ using System.Windows.Forms;
 using System.Data.SqlClient;
 using System.Net.NetworkInformation;
 using System.Xml.Linq;
-using TalveRa.JalbeTec.JalbeTecExtensionServices;
-using TalveRa.JalbeTec.ExtendedProcessFactory;
 using System.IO.Compression;
 using System.Globalization;
 
 namespace TalveRa.JalbeTec.Classes
 {
-    public class UtilityFunctions
+    public static class UtilityFunctions
     {
         private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
 
@@ -1307,7 +1305,7 @@ namespace TalveRa.JalbeTec.Classes
         /// Returns null instead of throwing on input that is not valid base64; a null argument also
         /// ends here, logged at Trace.
         /// </summary>
-        public static byte[] Base64DecodeToByteArray(string base64EncodedData)
+        public static byte[] Base64DecodeToByteArray(this string base64EncodedData)
         {
             try
             {
@@ -1325,7 +1323,7 @@ namespace TalveRa.JalbeTec.Classes
         /// Returns null on bad input. Valid base64 whose bytes are not valid UTF-8 is decoded with
         /// replacement characters and does not fail.
         /// </summary>
-        public static string Base64Decode(string base64EncodedData)
+        public static string Base64Decode(this string base64EncodedData)
         {
             try
             {
@@ -1344,7 +1342,7 @@ namespace TalveRa.JalbeTec.Classes
         /// aliases. Enum.IsDefined is case-sensitive, so "Y" and "Yes" are true but "y" and "yes"
         /// are false; anything unknown, including "0", is false.
         /// </summary>
-        public static bool BooleanDecode(string boolString)
+        public static bool BooleanDecode(this string boolString)
         {
             if (string.IsNullOrEmpty(boolString)) return false;
             if (boolString == "1") return true;
@@ -1475,7 +1473,7 @@ namespace TalveRa.JalbeTec.Classes
         /// Reads two hex digits per byte, for example "0aFF" gives 0x0A, 0xFF. An odd trailing
         /// character is ignored; a non-hex pair or null input returns null.
         /// </summary>
-        public static byte[] StringToByteArray(string EncodedString)
+        public static byte[] StringToByteArray(this string EncodedString)
         {
             try
             {

@@ -2,11 +2,11 @@ using System;
 
 namespace Exponential.Shared.Utility
 {
-    class Crypto
+    static class Crypto
     {
         private const String CRYPTO_KEY = "<crypto-key>";
 
-        public static String StringDecrypt(String encryptedValue)
+        public static String StringDecrypt(this String encryptedValue)
         {
             string returnValue = "";
 
@@ -22,7 +22,7 @@ namespace Exponential.Shared.Utility
             return returnValue;
         }
 
-        public static String StringEncrypt(String plainTextValue)
+        public static String StringEncrypt(this String plainTextValue)
         {
             string returnValue = "";
 
