@@ -1,0 +1,18 @@
+using Xunit;
+
+namespace TalveRa.JalbeTec.Tests
+{
+    public class ProgramTests
+    {
+        [Fact]
+        public void HelpSwitchPrintsTheOptionList()
+        {
+            var (_, output) = TestSupport.RunProgram("/?");
+
+            Assert.Contains("Command line options:", output);
+            Assert.Contains("/UPLOAD      Send data to web portal", output);
+            Assert.Contains("/DOWNLOAD    Download data from the web portal", output);
+            Assert.DoesNotContain("Exception", output);
+        }
+    }
+}
