@@ -1,4 +1,3 @@
-using Exponential.Shared.Utility;
 using TalveRa.JalbeTec.Classes;
 using Xunit;
 
@@ -6,28 +5,11 @@ namespace TalveRa.JalbeTec.Tests
 {
     public class SettingsTests
     {
-        /// <summary>Writes a connection node as the connection dialogs do, then reloads the file as a new start would.</summary>
-        internal static void Connection(string letter, string id, string server, string uid, string pwd, string trusted = "", string failover = "")
-        {
-            var settings = PSGlobals.appSettings;
-            var node = settings.NewConnection(id);
-            settings.AddAttribute(node, "Data_Source", server);
-            settings.AddAttribute(node, "Failover_Partner", failover);
-            settings.AddAttribute(node, "Database", "DB" + letter);
-            settings.AddAttribute(node, "UserID", uid);
-            settings.AddAttribute(node, "Password", Crypto.StringEncrypt(pwd));
-            settings.AddAttribute(node, "Integrated_Security", trusted);
-            settings.AddAttribute(node, "Provider", "P");
-            settings.AddAttribute(node, "Auto_Translate", "");
-            settings.SetConnection(letter, node);
-            settings.SaveSettings();
-        }
-
         [Fact]
         public void LoadDsnBuildsTheSqlClientStringFromTheCompanyNode()
         {
             var folder = TestSupport.NewSettingsFolder();
-            Connection("B", "Company Data Source", "srv,1433", "sa", "secret", failover: "mirror");
+            TestSupport.WriteConnection("B", "Company Data Source", "srv,1433", "sa", "secret", failover: "mirror");
             PSGlobals.InitAppSettings(folder);
 
             PSGlobals.LoadDsn("B");
@@ -42,8 +24,8 @@ namespace TalveRa.JalbeTec.Tests
         public void SystemAndCompanyConnectionsAreReadFromTheirOwnNodes()
         {
             var folder = TestSupport.NewSettingsFolder();
-            Connection("@", "System Data Source", "sys", "", "", trusted: "SSPI");
-            Connection("A", "Company Data Source", "comp", "u", "p");
+            TestSupport.WriteConnection("@", "System Data Source", "sys", "", "", trusted: "SSPI");
+            TestSupport.WriteConnection("A", "Company Data Source", "comp", "u", "p");
             PSGlobals.InitAppSettings(folder);
 
             PSGlobals.LoadSystemDsn();
@@ -59,7 +41,7 @@ namespace TalveRa.JalbeTec.Tests
         public void MissingServerOrNodeLeavesTheConnectionEmpty()
         {
             TestSupport.NewSettingsFolder();
-            Connection("A", "Company Data Source", "", "u", "p");
+            TestSupport.WriteConnection("A", "Company Data Source", "", "u", "p");
 
             PSGlobals.LoadDsn("A");
             Assert.Equal("", PSGlobals.DSN);
