@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using NLog;
+using TalveRa.JalbeTec.Classes;
 
 namespace TalveRa.JalbeTec
 {
@@ -131,13 +132,23 @@ namespace TalveRa.JalbeTec
             }
         }
 
+        /// <summary>
+        /// The coded update host, or the host that the UpdateServer setting of CMSettings.xml
+        /// (company "@") names.
+        /// </summary>
+        private static string UpdateServer(string codedHost)
+        {
+            var host = PSGlobals.appSettings.GetValue("@", "UpdateServer");
+            return string.IsNullOrEmpty(host) ? codedHost : host;
+        }
+
         private static string GetUpdateFilesList()
         {
             try
             {
                 using (WebClient client = new WebClient())
                 {
-                    return client.DownloadString("https://control.weblink-updates.example/JalbeTec/JalbeTecUpdate.txt");
+                    return client.DownloadString(UpdateServer("https://control.weblink-updates.example") + "/JalbeTec/JalbeTecUpdate.txt");
                 }
             }
             catch (Exception ex)
@@ -149,7 +160,7 @@ namespace TalveRa.JalbeTec
             {
                 using (WebClient client = new WebClient())
                 {
-                    return client.DownloadString("https://control0.weblink-updates.example/JalbeTec/JalbeTecUpdate.txt");
+                    return client.DownloadString(UpdateServer("https://control0.weblink-updates.example") + "/JalbeTec/JalbeTecUpdate.txt");
                 }
             }
             catch (Exception ex)
@@ -161,7 +172,7 @@ namespace TalveRa.JalbeTec
             {
                 using (WebClient client = new WebClient())
                 {
-                    return client.DownloadString("https://control1.weblink-updates.example/JalbeTec/JalbeTecUpdate.txt");
+                    return client.DownloadString(UpdateServer("https://control1.weblink-updates.example") + "/JalbeTec/JalbeTecUpdate.txt");
                 }
             }
             catch (Exception ex)

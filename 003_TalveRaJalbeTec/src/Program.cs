@@ -417,7 +417,7 @@ namespace TalveRa.JalbeTec
                 if (cv >= 0 )
                 {
                     ViewDetails = JalbeTec.GetLatestJalbeTecURL();
-                    cv = CompareVersions(ViewDetails.ProductVersion, TheThisVersion);
+                    if (ViewDetails != null) cv = CompareVersions(ViewDetails.ProductVersion, TheThisVersion);
                     if (cv == -1)
                     {
                         Logger.Trace("New Version Available " + ViewDetails.ProductVersion);
@@ -425,10 +425,9 @@ namespace TalveRa.JalbeTec
                     }
                 }
 
-                if (cv < 0 && !blNoCheck && !blAuto)
+                if (cv < 0 && !blNoCheck && !blAuto && (ViewDetails ??= JalbeTec.GetLatestJalbeTecURL()) != null)
                 {
                     bool bexit = true;
-                    if (ViewDetails == null) ViewDetails = JalbeTec.GetLatestJalbeTecURL();
                     Splash.StatusUpdate(string.Format(CMPublishWeb.Program_Main_Program_Version_Error___Please_Upgrade_to__0_, LastVersion));
                     Logger.Info(CMPublishWeb.JalbeTecOutofDate + " " + ViewDetails.ProductVersion + " " + ViewDetails.URL);
                     if (!blPopUp)

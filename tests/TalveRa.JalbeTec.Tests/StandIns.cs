@@ -13,15 +13,57 @@ namespace TalveRa.JalbeTec.Tests
     /// <summary>Starts the stand-ins of stubs/ on free ports with fresh data folders, once for all tests.</summary>
     public sealed class StandIns : IDisposable
     {
-        public readonly int SqlPort;
-        public readonly string DataFolder;
-        readonly Process sqlServer;
+        public readonly int SqlPort, PortalPort, SmtpPort;
+        public readonly string DataFolder, PortalFolder, MailFolder;
+        readonly Process sqlServer, webPortal, smtpSink;
 
         public StandIns()
         {
             DataFolder = Path.Combine(Path.GetTempPath(), "jt-tests", "standins-" + Guid.NewGuid().ToString("N"));
             SqlPort = FreePort();
             sqlServer = Start("SqlServer", "SqlServerStandIn.dll", SqlPort + " \"" + Path.Combine(DataFolder, "sql") + "\"", SqlPort);
+            PortalPort = FreePort();
+            PortalFolder = Path.Combine(DataFolder, "portal");
+            webPortal = Start("WebPortal", "WebPortalStandIn.dll", PortalPort + " \"" + PortalFolder + "\"", PortalPort);
+            SmtpPort = FreePort();
+            MailFolder = Path.Combine(DataFolder, "mail");
+            smtpSink = Start("SmtpSink", "SmtpSinkStandIn.dll", SmtpPort + " \"" + MailFolder + "\"", SmtpPort);
+        }
+
+        public string PortalUrl => "http://127.0.0.1:" + PortalPort;
+
+        /// <summary>A new site of the portal with the VERSION it answers; returns its key.</summary>
+        public string NewSite(string version)
+        {
+            var key = "SITE" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var settings = Directory.CreateDirectory(Path.Combine(PortalFolder, key, "settings")).FullName;
+            if (version != null) File.WriteAllText(Path.Combine(settings, "VERSION.txt"), version);
+            return key;
+        }
+
+        /// <summary>
+        /// Settings and databases for company A whose web service reaches the portal through the
+        /// control service (REST, or SOAP when soap is set), with mail to the sink.
+        /// </summary>
+        public string NewLinkedCompany(string siteKey, bool soap = false)
+        {
+            var folder = NewSettingsFolder();
+            PSGlobals.appSettings.SaveValue("@", "ControlServer", PortalUrl);
+            PSGlobals.appSettings.SaveValue("@", "UpdateServer", PortalUrl);
+            var smtp = PSGlobals.appSettings.NewConnection("SMTP Settings");
+            foreach (var (name, value) in new[] { ("Server", "127.0.0.1"), ("Port", SmtpPort.ToString()), ("User", "link"), ("Password", "pw"),
+                         ("From", "weblink@localhost"), ("To", "errors@localhost"), ("Subject", "CM Web Link"), ("Secure", "N") })
+                PSGlobals.appSettings.AddAttribute(smtp, name, value);
+            PSGlobals.appSettings.SetConnection("@", smtp);
+            PSGlobals.appSettings.SaveSettings();
+            UtilityFunctions.SaveSetting(PSGlobals.DSN, "8000", "www.shop.example");
+            UtilityFunctions.SaveSetting(PSGlobals.DSN, "8002", siteKey);
+            UtilityFunctions.SaveSetting(PSGlobals.DSN, "WSN6", soap ? "Y" : "N");
+            UtilityFunctions.CheckCompanyRecordsExist(PSGlobals.DSN);
+            PSGlobals.DatabaseGUID = Guid.NewGuid().ToString();
+            UtilityFunctions.SaveSetting(PSGlobals.DSN, "GUID", PSGlobals.DatabaseGUID);
+            PSGlobals.LoadInternetServicesPath("A");
+            return folder;
         }
 
         public static int FreePort()
@@ -86,7 +128,8 @@ namespace TalveRa.JalbeTec.Tests
         public void Dispose()
         {
             SqlConnection.ClearAllPools();
-            try { sqlServer.Kill(); } catch (InvalidOperationException) { }
+            foreach (var p in new[] { sqlServer, webPortal, smtpSink })
+                try { p.Kill(); } catch (InvalidOperationException) { }
         }
     }
 

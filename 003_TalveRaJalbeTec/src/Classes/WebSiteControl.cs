@@ -372,7 +372,7 @@ namespace TalveRa.JalbeTec.Classes
                 // saved connection is used, and false is returned only if none was ever saved.
                 while (true)
                 {
-                    var controlUrl = $"https://control{iControlOffSet}.controlhub.example/api/CMRSControl";
+                    var controlUrl = ControlServer(iControlOffSet) + "/api/CMRSControl";
                     statuslog($"Connecting to control {iControlOffSet} Secure (REST)");
                     var rc = new RestClient(controlUrl, px);
                     try
@@ -457,7 +457,7 @@ namespace TalveRa.JalbeTec.Classes
             while (true)
             {
                 // ReSharper disable once UseStringInterpolation
-                ws_Control.Url = string.Format("https://control{0}.controlhub.example/CMRSControlWS.asmx", iControlOffSet);
+                ws_Control.Url = ControlServer(iControlOffSet) + "/CMRSControlWS.asmx";
                 try
                 {
                     statuslog(string.Format("Connecting to control {0} {1}", iControlOffSet, "Secure"));
@@ -538,6 +538,16 @@ namespace TalveRa.JalbeTec.Classes
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Control server n, or for every n the host that the ControlServer setting of CMSettings.xml
+        /// (company "@") names.
+        /// </summary>
+        private static string ControlServer(int n)
+        {
+            var host = PSGlobals.appSettings.GetValue("@", "ControlServer");
+            return string.IsNullOrEmpty(host) ? $"https://control{n}.controlhub.example" : host;
         }
 
         private void SaveLicenseKey(string strLicense)
