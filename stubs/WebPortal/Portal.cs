@@ -1,10 +1,12 @@
 // Stand-in for the web shop portal (see Program.cs): the portal's own work, per site key, kept in
 // the data folder so a run can see what arrived and queue what the program downloads.
 //   <data>/<site key>/settings/<ID>.txt      settings GetSetting answers (VERSION ...); the folder makes the site
+//                                            (the program writes its upload files with the platform's line ends)
 //   <data>/<site key>/uploads/<file>         files as UploadFile received them
 //   <data>/<site key>/tables/<table>.json    each uploaded table, decoded, after ProcessFile or UploadComplete
 //   <data>/<site key>/images/<season>/<design>/<picture id>   uploaded images
 //   <data>/<site key>/queue/<code>/<file>    files waiting for download (PA, CH, OR, EV, CL, RL, NO, SS, ST, GE<name>)
+//   <data>/<site key>/calls.log              each call as it came: the SOAP method, then the portal call
 using System.Data;
 using System.Globalization;
 using System.IO.Compression;
@@ -29,10 +31,18 @@ sealed class Portal
         return folder;
     }
 
+    public void Log(string key, string line)
+    {
+        var folder = Path.Combine(data, key ?? "");
+        if (!string.IsNullOrEmpty(key) && key.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && Directory.Exists(Path.Combine(folder, "settings")))
+            lock (Lock) File.AppendAllText(Path.Combine(folder, "calls.log"), line + "\n");
+    }
+
+    /// <summary>"O" and the value; an empty reply when the site has no such setting.</summary>
     public string GetSetting(string key, string id)
     {
         var file = Path.Combine(Site(key), "settings", id + ".txt");
-        return "O" + (File.Exists(file) ? File.ReadAllText(file).Trim() : "");
+        return File.Exists(file) ? "O" + File.ReadAllText(file).Trim() : "";
     }
 
     public string GetServerUtc(string key) { Site(key); return "OK" + DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture); }
@@ -92,7 +102,7 @@ sealed class Portal
             using var ms = new MemoryStream(); gz.CopyTo(ms); bytes = ms.ToArray();
         }
         var table = Path.GetFileName(fileName).Split('.')[0];
-        var lines = Encoding.UTF8.GetString(bytes).Split("\r\n").Where(l => l.Length > 0).ToList();
+        var lines = Encoding.UTF8.GetString(bytes).Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0).ToList();
         var columns = lines.Count == 0 ? new List<TableColumn>() : lines[0].Split('\t').Select(c => { var p = c.Split('|'); return new TableColumn { Name = p[0], Type = p.Length > 1 ? p[1] : "" }; }).ToList();
         var rows = lines.Skip(1).Select(l => l.Split('\t').Select(Unescape).ToList()).ToList();
         for (var i = 0; i < columns.Count; i++)

@@ -56,6 +56,7 @@ app.MapPost("/SecDataLoad.asmx", async (HttpContext c) =>
     var normalised = method.StartsWith("DataCall", StringComparison.OrdinalIgnoreCase);
     var call = normalised ? Soap.Text(a, "method").ToUpperInvariant() : method.ToUpperInvariant();
     object P(int n, string direct) => normalised ? Soap.Any(a, "p" + n) : Soap.Direct(a, direct);
+    portal.Log(key, method + " " + call);
     try
     {
         object result = call switch

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Linq;
+using Newtonsoft.Json.Linq;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -117,12 +120,29 @@ namespace TalveRa.JalbeTec.Tests
             return folder;
         }
 
-        public static object Scalar(string dsn, string sql)
+        /// <summary>Runs SQL against a stand-in database, values as @p0, @p1 ...; returns the first value.</summary>
+        public static object Scalar(string dsn, string sql, params object[] values)
         {
             using var con = new SqlConnection(dsn);
             con.Open();
             using var cmd = new SqlCommand(sql, con);
+            for (var i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i] ?? DBNull.Value);
             return cmd.ExecuteScalar();
+        }
+
+        /// <summary>A table as the portal decoded it from an upload: column names and rows of values.</summary>
+        public (List<string> columns, List<List<string>> rows) PortalTable(string siteKey, string table)
+        {
+            var path = Path.Combine(PortalFolder, siteKey, "tables", table + ".json");
+            if (!File.Exists(path)) return (null, null);
+            var json = JObject.Parse(File.ReadAllText(path));
+            return (json["Columns"].Select(c => (string)c["Name"]).ToList(), json["Rows"].Select(r => r.Select(v => (string)v).ToList()).ToList());
+        }
+
+        public string PortalCalls(string siteKey)
+        {
+            var path = Path.Combine(PortalFolder, siteKey, "calls.log");
+            return File.Exists(path) ? File.ReadAllText(path) : "";
         }
 
         public void Dispose()

@@ -309,7 +309,7 @@ namespace TalveRa.JalbeTec.Classes
             }
             // A reply starting with "F" marks failure; any other reply has its first character
             // stripped, so "OVALUE" gives "VALUE" and an empty reply stays empty.
-            if (!strVersion.StartsWith("F")) return strVersion.Remove(0, 1);
+            if (!strVersion.StartsWith("F")) return strVersion.Length == 0 ? strVersion : strVersion.Remove(0, 1);
 
             Logger.Warn("WebGetSettings " + strVersion);
             // Callers test for the "!Failed! " prefix to tell a site failure from a real value.
@@ -895,6 +895,7 @@ namespace TalveRa.JalbeTec.Classes
                 strTempFolder = strTempFolder,
                 strWebSiteKey = strWebSiteKey,
                 blnPasswordEncryt = PSGlobals.PasswordEncrypt,
+                blnRepNotesSyncEnabled = blnRepNotesSyncEnabled,
             };
 
             if (PSGlobals.PasswordEncrypt)
