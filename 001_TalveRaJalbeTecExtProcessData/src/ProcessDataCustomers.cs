@@ -425,8 +425,8 @@ namespace TalveRa.JalbeTecExt.ProcessData
                 // written only when at least one real field changed.
                 var strUpdFields = new StringBuilder(
                     "update dbo.CUSTOMER set VERSION = VERSION + 1, MOD_DATE = getdate(), MOD_BY = 'WEBSHOP'");
-                // The row is targeted by the UID from the file line. When ReadCustomer found the
-                // row by account alone, dr may hold values from a row with a different UID.
+                // The row is targeted by the UID of the row that was read and compared, which differs
+                // from the file line's UID when ReadCustomer found the row by account alone.
                 var strWhere = " where UID = @UID";
                 var doUpdate = false;
 
@@ -438,7 +438,7 @@ namespace TalveRa.JalbeTecExt.ProcessData
                     command.Connection = conn;
                     command.CommandType = CommandType.Text;
 
-                    command.Parameters.AddWithValue("@UID", CustomerUID);
+                    command.Parameters.AddWithValue("@UID", dr["UID"]);
 
                     // Iterates the header columns, so only fields present in the file can change.
                     // Header names with no case below fall through to default and are ignored.

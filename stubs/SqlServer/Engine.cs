@@ -77,9 +77,20 @@ sealed class Engine : IDisposable
             if (isNew)
             {
                 var file = Path.Combine(schemaDir, Catalog.Contains("system", StringComparison.OrdinalIgnoreCase) ? "system.sql" : "company.sql");
-                if (File.Exists(file))
-                    foreach (var batch in Regex.Split(File.ReadAllText(file), @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
-                        if (batch.Trim().Length > 0) RunBatch(batch, new Scope(), new List<Item>());
+                try
+                {
+                    if (File.Exists(file))
+                        foreach (var batch in Regex.Split(File.ReadAllText(file), @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
+                            if (batch.Trim().Length > 0) RunBatch(batch, new Scope(), new List<Item>());
+                }
+                catch
+                {
+                    // No half-made catalog stays behind: the next login tries again.
+                    conn.Dispose();
+                    SqliteConnection.ClearAllPools();
+                    foreach (var f in new[] { path, path + "-wal", path + "-shm" }) File.Delete(f);
+                    throw;
+                }
             }
         }
         Raw("CREATE TEMP VIEW sysobjects AS " +

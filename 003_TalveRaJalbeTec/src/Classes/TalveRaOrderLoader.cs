@@ -267,7 +267,7 @@ namespace TalveRa.JalbeTec.Classes
                                 PaymentRef = GetStringItem(strTok, "PaymentRef", dict);
 
                                 string sPaymentValue = GetStringItem(strTok, "PaymentValue", dict);
-                                if (!string.IsNullOrEmpty(sPaymentValue)) decimal.TryParse(sPaymentValue, out PaymentValue);
+                                decimal.TryParse(sPaymentValue, out PaymentValue);
 
                                 PaymentStatus = GetStringItem(strTok, "PaymentStatus", dict);
                                 PaymentIndicator = 0;
@@ -306,7 +306,7 @@ namespace TalveRa.JalbeTec.Classes
                                 CreditReason = GetStringItem(strTok, "CreditReason", dict);
                                 HOfferCode = GetStringItem(strTok, "HOfferCode", dict);
                                 var sHOfferDiscount = GetStringItem(strTok, "HOfferDiscount", dict);
-                                if (!string.IsNullOrEmpty(sHOfferDiscount)) decimal.TryParse(sHOfferDiscount, out HOfferDiscount);
+                                decimal.TryParse(sHOfferDiscount, out HOfferDiscount);
                                 OrderCode = GetStringItem(strTok, "OrderCode", dict);
                                 var sVisitGUID = GetStringItem(strTok, "VisitGUID", dict);
                                 if (Guid.TryParse(sVisitGUID, out var tempVisitGUID))
