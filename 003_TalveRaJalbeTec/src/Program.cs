@@ -117,6 +117,7 @@ namespace TalveRa.JalbeTec
                         blTrace = true;
                         break;
 
+                    case "/IMAGE":
                     case "/IMAGES":
                         blDocuments = true;
 						blAuto = true;
