@@ -18,10 +18,10 @@ namespace TalveRa.JalbeTec
             ControlBox = false;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(400, 120);
+            ClientSize = new Size(400, 100);
             Text = "CM Web Shop Link";
             Controls.Add(new Label { Text = "TalveRa - CM Web Shop Link", Font = new Font(Font.FontFamily, 14F, FontStyle.Bold), Location = new Point(12, 20), Size = new Size(376, 30) });
-            lblStatus = new Label { Location = new Point(12, 80), Size = new Size(376, 20) };
+            lblStatus = new Label { Location = new Point(12, 64), Size = new Size(376, 20) };
             Controls.Add(lblStatus);
         }
 
@@ -30,14 +30,21 @@ namespace TalveRa.JalbeTec
             if (splash != null) return;
             splash = new Splash();
             splash.Show();
+            Paint();
+        }
+
+        /// <summary>Start-up keeps the main thread busy, so the splash paints now what it shows.</summary>
+        private static void Paint()
+        {
             splash.Refresh();
+            Application.DoEvents();
         }
 
         public static void StatusUpdate(string message)
         {
             if (splash == null || splash.IsDisposed) return;
             splash.lblStatus.Text = message;
-            splash.Refresh();
+            Paint();
         }
 
         public static void HideForm()
@@ -49,7 +56,7 @@ namespace TalveRa.JalbeTec
         {
             if (splash == null || splash.IsDisposed) return;
             splash.Show();
-            splash.Refresh();
+            Paint();
         }
 
         public static void CloseForm()
