@@ -191,7 +191,7 @@ sealed class Engine : IDisposable
         switch (w0)
         {
             case "declare":
-                foreach (var part in SplitTop(t, 1, t.Count, t[0].Depth))
+                foreach (var part in SplitItems(t, 1, t.Count, t[0].Depth))
                 {
                     var eq = part.FindIndex(x => x.IsP("="));
                     scope.Vars[part[0].Text] = eq < 0 ? null : Scalar(Slice(sql, part[eq + 1], part[^1]), scope);
@@ -469,8 +469,6 @@ sealed class Engine : IDisposable
         }
         return items.Where(x => x.Count > 0).ToList();
     }
-
-    static List<List<Tok>> SplitTop(List<Tok> t, int start, int end, int depth) => SplitItems(t, start, end, depth);
 
     static string Q(string name) => "[" + name + "]";
 

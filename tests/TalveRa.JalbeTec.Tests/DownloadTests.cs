@@ -219,8 +219,8 @@ namespace TalveRa.JalbeTec.Tests
             Queue("ST", "Season|Design|Warehouse|Location|Quantity|Type|TRGuid", "A24|D100|1|BIN1|-2|S|0b5d7a4e-52a1-4a5c-9d8f-3e2c1b0a9f87");
             var ws = new WebSiteDownLoad(dsn)
             {
-                blnUseCompression = true,
-                NormalisedCallsEnabled = true,
+                blnUseCompression = false,
+                NormalisedCallsEnabled = false,
                 strWebSiteKey = site,
                 strCompanyLetter = "A",
                 LocRM = new ResourceManager("TalveRa.JalbeTec.CMPublishWeb", typeof(frmMain).Assembly),
@@ -233,6 +233,8 @@ namespace TalveRa.JalbeTec.Tests
             Assert.Equal(2.99m, Sql("select URetail from webShopSales where InvoiceNo = 'INV1' and QuantitySold = 3"));
             Assert.Equal(Guid.Parse("0b5d7a4e-52a1-4a5c-9d8f-3e2c1b0a9f87"), Sql("select TRGuid from WEBUpdateStockAudit where Location = 'BIN1' and Quantity = -2"));
             Assert.False(Queued("SS") || Queued("ST"));
+            Assert.Contains("Extract EXTRACT", standIns.PortalCalls(site));
+            Assert.Contains("RemoveExtracted REMOVEEXTRACTED", standIns.PortalCalls(site));
         }
 
         [Fact]
