@@ -132,23 +132,13 @@ namespace TalveRa.JalbeTec
             }
         }
 
-        /// <summary>
-        /// The coded update host, or the host that the UpdateServer setting of CMSettings.xml
-        /// (company "@") names.
-        /// </summary>
-        private static string UpdateServer(string codedHost)
-        {
-            var host = PSGlobals.appSettings.GetValue("@", "UpdateServer");
-            return string.IsNullOrEmpty(host) ? codedHost : host;
-        }
-
         private static string GetUpdateFilesList()
         {
             try
             {
                 using (WebClient client = new WebClient())
                 {
-                    return client.DownloadString(UpdateServer("https://control.weblink-updates.example") + "/JalbeTec/JalbeTecUpdate.txt");
+                    return client.DownloadString(UtilityFunctions.HostSetting("UpdateServer", "https://control.weblink-updates.example") + "/JalbeTec/JalbeTecUpdate.txt");
                 }
             }
             catch (Exception ex)
@@ -160,7 +150,7 @@ namespace TalveRa.JalbeTec
             {
                 using (WebClient client = new WebClient())
                 {
-                    return client.DownloadString(UpdateServer("https://control0.weblink-updates.example") + "/JalbeTec/JalbeTecUpdate.txt");
+                    return client.DownloadString(UtilityFunctions.HostSetting("UpdateServer", "https://control0.weblink-updates.example") + "/JalbeTec/JalbeTecUpdate.txt");
                 }
             }
             catch (Exception ex)
@@ -172,7 +162,7 @@ namespace TalveRa.JalbeTec
             {
                 using (WebClient client = new WebClient())
                 {
-                    return client.DownloadString(UpdateServer("https://control1.weblink-updates.example") + "/JalbeTec/JalbeTecUpdate.txt");
+                    return client.DownloadString(UtilityFunctions.HostSetting("UpdateServer", "https://control1.weblink-updates.example") + "/JalbeTec/JalbeTecUpdate.txt");
                 }
             }
             catch (Exception ex)

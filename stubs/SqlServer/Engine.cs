@@ -38,7 +38,7 @@ sealed class BlockStmt : Stmt { public List<Stmt> Body; }
 sealed class TryStmt : Stmt { public List<Stmt> Try, Catch; }
 sealed class IfStmt : Stmt { public string Condition; public Stmt Then, Else; }
 
-sealed class ProcParam { public string Name, Type, Default; public bool HasDefault, IsOutput; }
+sealed class ProcParam { public string Name, Default; public bool HasDefault; }
 sealed class ProcDef { public string Name; public List<ProcParam> Params = new(); public List<Stmt> Body; }
 
 sealed class Scope
@@ -527,15 +527,10 @@ sealed class Engine : IDisposable
         if (start < end && t[start].IsP("(")) { start++; end--; depth = 1; }
         foreach (var item in SplitItems(t, start, end, depth))
         {
+            // The declared type and OUTPUT are not kept: values are bound as sent, outputs follow the call.
             var p = new ProcParam { Name = item[0].Text };
-            var k = 1;
-            p.Type = item[k++].Bare;
-            if (k < item.Count && item[k].IsP("(")) { var e = item.FindIndex(k, x => x.IsP(")")); p.Type += sql.Substring(item[k].Start, item[e].End - item[k].Start); k = e + 1; }
-            for (; k < item.Count; k++)
-            {
-                if (item[k].IsP("=")) { p.HasDefault = true; p.Default = item[k + 1].IsP("-") ? "-" + item[k + 2].Text : item[k + 1].Text; k++; }
-                else if (item[k].Is("output") || item[k].Is("out")) p.IsOutput = true;
-            }
+            var eq = item.FindIndex(x => x.IsP("=") && x.Depth == item[0].Depth);
+            if (eq >= 0) { p.HasDefault = true; p.Default = item[eq + 1].IsP("-") ? "-" + item[eq + 2].Text : item[eq + 1].Text; }
             def.Params.Add(p);
         }
         var body = sql.Substring(t[asAt].End);

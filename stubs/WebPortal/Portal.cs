@@ -23,18 +23,18 @@ sealed class Portal
 
     public Portal(string dataFolder) { data = dataFolder; }
 
-    string Site(string key)
+    /// <summary>A site is a key naming a folder with settings.</summary>
+    bool IsSite(string key, out string folder)
     {
-        var folder = Path.Combine(data, key ?? "");
-        if (string.IsNullOrEmpty(key) || key.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || !Directory.Exists(Path.Combine(folder, "settings")))
-            throw new PortalError("Unknown site key " + key);
-        return folder;
+        folder = Path.Combine(data, key ?? "");
+        return !string.IsNullOrEmpty(key) && key.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && Directory.Exists(Path.Combine(folder, "settings"));
     }
+
+    string Site(string key) => IsSite(key, out var folder) ? folder : throw new PortalError("Unknown site key " + key);
 
     public void Log(string key, string line)
     {
-        var folder = Path.Combine(data, key ?? "");
-        if (!string.IsNullOrEmpty(key) && key.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && Directory.Exists(Path.Combine(folder, "settings")))
+        if (IsSite(key, out var folder))
             lock (Lock) File.AppendAllText(Path.Combine(folder, "calls.log"), line + "\n");
     }
 

@@ -441,6 +441,16 @@ namespace TalveRa.JalbeTec.Classes
             return ReadSettings(DSN, "8005");
         }
 
+        /// <summary>
+        /// The host that a setting of CMSettings.xml (company "@") names, such as ControlServer or
+        /// UpdateServer, or the coded host when there is no such setting.
+        /// </summary>
+        public static string HostSetting(string settingId, string codedHost)
+        {
+            var host = PSGlobals.appSettings.GetValue("@", settingId);
+            return string.IsNullOrEmpty(host) ? codedHost : host;
+        }
+
         public static bool LoadPasswordEncryption(string DSN)
         {
             // Only the exact value "Y" turns this on; empty, missing or any other text means off.

@@ -372,7 +372,7 @@ namespace TalveRa.JalbeTec.Classes
                 // saved connection is used, and false is returned only if none was ever saved.
                 while (true)
                 {
-                    var controlUrl = ControlServer(iControlOffSet) + "/api/CMRSControl";
+                    var controlUrl = UtilityFunctions.HostSetting("ControlServer", $"https://control{iControlOffSet}.controlhub.example") + "/api/CMRSControl";
                     statuslog($"Connecting to control {iControlOffSet} Secure (REST)");
                     var rc = new RestClient(controlUrl, px);
                     try
@@ -457,7 +457,7 @@ namespace TalveRa.JalbeTec.Classes
             while (true)
             {
                 // ReSharper disable once UseStringInterpolation
-                ws_Control.Url = ControlServer(iControlOffSet) + "/CMRSControlWS.asmx";
+                ws_Control.Url = UtilityFunctions.HostSetting("ControlServer", $"https://control{iControlOffSet}.controlhub.example") + "/CMRSControlWS.asmx";
                 try
                 {
                     statuslog(string.Format("Connecting to control {0} {1}", iControlOffSet, "Secure"));
@@ -538,16 +538,6 @@ namespace TalveRa.JalbeTec.Classes
             }
 
             return true;
-        }
-
-        /// <summary>
-        /// Control server n, or for every n the host that the ControlServer setting of CMSettings.xml
-        /// (company "@") names.
-        /// </summary>
-        private static string ControlServer(int n)
-        {
-            var host = PSGlobals.appSettings.GetValue("@", "ControlServer");
-            return string.IsNullOrEmpty(host) ? $"https://control{n}.controlhub.example" : host;
         }
 
         private void SaveLicenseKey(string strLicense)
