@@ -59,9 +59,9 @@ namespace TalveRa.JalbeTec
             m_blnTrusted = chkTrusted.Checked;
             m_blnCancelled = false;
 
-            // Hide rather than Close, so the caller can still read the public fields after the
-            // dialog returns.
-            this.Hide();
+            // Ending by DialogResult hides the modal dialog without disposing it, so the caller can
+            // still read the public fields after the dialog returns.
+            this.DialogResult = DialogResult.OK;
 
         }
 
@@ -69,7 +69,7 @@ namespace TalveRa.JalbeTec
         {
             // The other fields keep the values passed to InitDialog.
             m_blnCancelled = true;
-            this.Hide();
+            this.DialogResult = DialogResult.Cancel;
         }
 
         public void chkTrusted_CheckedChanged(object sender, EventArgs e)

@@ -33,23 +33,25 @@ namespace TalveRa.JalbeTec.Tests
             var system = PSGlobals.GetConString(PSGlobals.SystemDSN, "Initial Catalog=");
             var company = PSGlobals.GetConString(PSGlobals.DSN, "Initial Catalog=");
             var server = "127.0.0.1," + standIns.SqlPort;
-            StandIns.Scalar(PSGlobals.SystemDSN, "insert into SYSTEM(TYPE, KEYFIELD, SUBKEY, BUFFER) values ('C', 'COMPANYNAME', 'A', @p0), ('C', 'COMPANYNAME', 'B', @p1)", Crypto.StringEncrypt("Alpha"), Crypto.StringEncrypt("Beta"));
+            StandIns.Scalar(PSGlobals.SystemDSN, "insert into SYSTEM(TYPE, KEYFIELD, SUBKEY, BUFFER) values ('C', 'COMPANYNAME', 'B', @p0)", Crypto.StringEncrypt("Beta"));
             var dsn = PSGlobals.DSN;
             // Only the hosts and mail stay: the connections and the folder are asked for.
             File.WriteAllText(Path.Combine(folder, "CMSettings.xml"), System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(Path.Combine(folder, "CMSettings.xml")), "<Connection ID=\"(System Data Source|Company Data Source|Internet Services)\"[^>]*/>", ""));
             StandIns.Scalar(dsn, "delete from COMPANY");
             var seen = new List<string>();
             void Note(Form f) => seen.Add(f.GetType().Name);
+            var enabledAfterServer = new List<bool>();
 
             TestSupport.OnUiThread(() =>
             {
-                TestSupport.WhenShown<dlgSystemDSN>(d => { Note(d); TestSupport.WhenShown<dlgSetDSN>(s => FillConnection(s, server, system, "sa", "pw")); d.cmdSetDSN_Click(null, EventArgs.Empty); d.OK_Button_Click(null, EventArgs.Empty); });
-                TestSupport.WhenShown<dlgPickCompany>(d => { Note(d); Assert.Equal(new[] { "A  - Alpha", "B  - Beta" }, d.cboCompanies.Items.Cast<string>()); d.OK_Button_Click(null, EventArgs.Empty); });
+                TestSupport.WhenShown<dlgSystemDSN>(d => { Note(d); TestSupport.WhenShown<dlgSetDSN>(s => FillConnection(s, server, system, "sa", "pw")); d.cmdSetDSN_Click(null, EventArgs.Empty); enabledAfterServer.Add(d.Enabled); d.OK_Button_Click(null, EventArgs.Empty); });
+                TestSupport.WhenShown<dlgPickCompany>(d => { Note(d); Assert.Equal(new[] { "A  - Demo Co", "B  - Beta" }, d.cboCompanies.Items.Cast<string>()); d.OK_Button_Click(null, EventArgs.Empty); });
                 TestSupport.WhenShown<dlgInternetServices>(d => { Note(d); d.txtISPath.Text = Path.Combine(folder, "IS"); d.OK_Button_Click(null, EventArgs.Empty); });
-                TestSupport.WhenShown<dlgCompanyDSN>(d => { Note(d); TestSupport.WhenShown<dlgSetDSN>(s => FillConnection(s, server, company, "sa", "pw")); d.cmdSetDSN_Click(null, EventArgs.Empty); d.OK_Button_Click(null, EventArgs.Empty); });
+                TestSupport.WhenShown<dlgCompanyDSN>(d => { Note(d); TestSupport.WhenShown<dlgSetDSN>(s => FillConnection(s, server, company, "sa", "pw")); d.cmdSetDSN_Click(null, EventArgs.Empty); enabledAfterServer.Add(d.Enabled); d.OK_Button_Click(null, EventArgs.Empty); });
                 TestSupport.RunMain("/A:" + folder);
             });
             Assert.Equal(new[] { "dlgSystemDSN", "dlgPickCompany", "dlgInternetServices", "dlgCompanyDSN" }, seen);
+            Assert.Equal(new[] { true, true }, enabledAfterServer);     // the server dialog gives its owner back
 
             seen.Clear();
             string caption = null;
@@ -198,7 +200,6 @@ namespace TalveRa.JalbeTec.Tests
         {
             standIns.NewLinkedCompany(standIns.NewSite(null));
             var dsn = PSGlobals.DSN;
-            StandIns.Scalar(PSGlobals.SystemDSN, "insert into SYSTEM(TYPE, KEYFIELD, SUBKEY, BUFFER) values ('C', 'COMPANYNAME', 'A', @p0)", Crypto.StringEncrypt("Alpha"));
             UtilityFunctions.SaveSetting(dsn, "8010", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
             TestSupport.OnUiThread(() =>
@@ -206,7 +207,7 @@ namespace TalveRa.JalbeTec.Tests
                 using var dlg = new dlgSetupOptions("A");
                 TestSupport.WhenShown<dlgSetupOptions>(d =>
                 {
-                    Assert.Equal("Alpha", TestSupport.Find<TextBox>(d, "tCompanyName").Text);
+                    Assert.Equal("Demo Co", TestSupport.Find<TextBox>(d, "tCompanyName").Text);
                     Assert.Equal("127.0.0.1", TestSupport.Find<TextBox>(d, "EMailServer").Text);
                     TestSupport.Find<CheckBox>(d, "chkSyncRepNotes").Checked = true;
                     TestSupport.Find<CheckBox>(d, "DoNotForceStock").Checked = true;

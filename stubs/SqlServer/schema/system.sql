@@ -8,3 +8,7 @@ CREATE TABLE [dbo].[SYSTEM](
     [SUBKEY] [varchar](20) NOT NULL DEFAULT (''),
     [BUFFER] [varchar](2048) NULL,
  CONSTRAINT [PK_SYSTEM] PRIMARY KEY CLUSTERED ([TYPE] ASC, [KEYFIELD] ASC, [SUBKEY] ASC))
+GO
+-- The ERP holds a name for each of its companies: company A, "Demo Co", encrypted as the program's
+-- Crypto keeps it.
+INSERT INTO [dbo].[SYSTEM]([TYPE], [KEYFIELD], [SUBKEY], [BUFFER]) VALUES ('C', 'COMPANYNAME', 'A', '24+<m[Z')
