@@ -8,10 +8,12 @@ work=${JT_WORK:-/tmp/jt-work}
 mkdir -p "$work/settings"
 [ -f "$work/settings/CMSettings.xml" ] || sed "s|@WORK@|$work|g" "$top/stubs/settings/CMSettings.xml" > "$work/settings/CMSettings.xml"
 
-# A portal site DEMO (VERSION: normalised calls, compression, merge) and an update file naming this version.
+# A portal site DEMO (VERSION: normalised calls, compression, merge), an update file naming this
+# version, and a placeholder for the installer that it names.
 mkdir -p "$work/portal/DEMO/settings" "$work/portal/JalbeTec"
 [ -f "$work/portal/DEMO/settings/VERSION.txt" ] || echo "1.00.000 3.00.000|1.04.000|N" > "$work/portal/DEMO/settings/VERSION.txt"
 [ -f "$work/portal/JalbeTec/JalbeTecUpdate.txt" ] || printf '[JalbeTec Update]\r\nName = CM Web Shop Link\r\nProductVersion = 1.0.0.0\r\nURL = http://127.0.0.1:8085/JalbeTec/JalbeTecSetup.exe\r\n' > "$work/portal/JalbeTec/JalbeTecUpdate.txt"
+[ -f "$work/portal/JalbeTec/JalbeTecSetup.exe" ] || echo "Stand-in for the installer (stubs/run.sh): a placeholder file, not an installer." > "$work/portal/JalbeTec/JalbeTecSetup.exe"
 
 dotnet "$top/stubs/SqlServer/bin/Debug/net10.0/SqlServerStandIn.dll" 14330 "$work/sql" > "$work/sqlserver.log" 2>&1 &
 pids=$!

@@ -3,7 +3,8 @@
 //   POST /SecDataLoad.asmx          the portal's SOAP service, direct and normalised (DataCall*) forms
 //   GET  /api/CMRSControl           the control service, REST: the portal's own address as connectionurl
 //   POST /CMRSControlWS.asmx        the control service, SOAP (GetConnection)
-//   GET  /JalbeTec/JalbeTecUpdate.txt   the update file, from <data>/JalbeTec/JalbeTecUpdate.txt
+//   GET  /JalbeTec/<file>           the update server: each file of <data>/JalbeTec/, the update
+//                                   file JalbeTecUpdate.txt and the installer that it names
 // The control service also stands in for the licence server, so it never gives a licence key.
 //   usage: WebPortalStandIn <port> <data folder>
 using System.Data;
@@ -33,10 +34,10 @@ app.MapGet("/api/CMRSControl", (HttpContext c) => Results.Json(new
     cmlicencekey = ""
 }));
 
-app.MapGet("/JalbeTec/JalbeTecUpdate.txt", () =>
+app.MapGet("/JalbeTec/{name}", (string name) =>
 {
-    var file = Path.Combine(data, "JalbeTec", "JalbeTecUpdate.txt");
-    return File.Exists(file) ? Results.Text(File.ReadAllText(file)) : Results.NotFound();
+    var file = Path.Combine(data, "JalbeTec", name);
+    return File.Exists(file) ? Results.File(file) : Results.NotFound();
 });
 
 app.MapPost("/CMRSControlWS.asmx", async (HttpContext c) =>

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using TalveRa.JalbeTec.Classes;
 using Xunit;
 
@@ -60,6 +62,41 @@ namespace TalveRa.JalbeTec.Tests
 
             File.Delete(file);
             Assert.Null(JalbeTec.GetLatestJalbeTecURL());
+        }
+
+        [Fact]
+        public void UpgradePromptFetchesTheInstallerOnYesAndGoesOnOnNo()
+        {
+            var folder = standIns.NewLinkedCompany(standIns.NewSite("1.00.000|1.04.000|N"));
+            var updates = Directory.CreateDirectory(Path.Combine(standIns.PortalFolder, "JalbeTec")).FullName;
+            File.WriteAllText(Path.Combine(updates, "JalbeTecUpdate.txt"), "[JalbeTec Update]\r\nProductVersion = 1.2.0.0\r\nURL = " + standIns.PortalUrl + "/JalbeTec/JalbeTecSetup.exe\r\n");
+            File.WriteAllText(Path.Combine(updates, "JalbeTecSetup.exe"), "installer");
+            UtilityFunctions.SaveLastVersion(PSGlobals.DSN, "1.0.0.0");
+            var installer = Path.Combine(PSGlobals.InternetServices, "JalbeTecSetup1.2.0.0.exe");     // named after the version
+            var seen = new List<string>();
+            void Run(DialogResult answer) => TestSupport.OnUiThread(() =>
+            {
+                TestSupport.WhenShown<Form>(f => { seen.Add(f.Text); f.DialogResult = answer; }, f => f.GetType().Name == "MessageBoxForm");
+                TestSupport.WhenShown<dlgLicenseKey>(d => { seen.Add(d.GetType().Name); d.Cancel_Button_Click(null, EventArgs.Empty); });
+                TestSupport.RunMain("/A:" + folder, "/D:A");
+            });
+
+            try
+            {
+                Run(DialogResult.No);
+                Assert.Equal(new[] { "CM Web Link Upgrade", "dlgLicenseKey" }, seen);
+                Assert.False(File.Exists(installer));
+
+                seen.Clear();
+                Run(DialogResult.Yes);
+                Assert.Equal(new[] { "CM Web Link Upgrade" }, seen);
+                Assert.Equal("installer", File.ReadAllText(installer));
+            }
+            finally
+            {
+                Directory.Delete(updates, true);
+                NLog.LogManager.Configuration = null;
+            }
         }
 
         [Fact]
