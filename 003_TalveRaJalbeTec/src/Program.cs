@@ -660,7 +660,7 @@ namespace TalveRa.JalbeTec
                 SMTPServer = "smtp.office365.com";
                 SMTPPort = 587;
                 SMTPUser = "webservices@mailer.example";
-                SMTPPass = "<SMTP_PASSWORD>";
+                SMTPPass = PSGlobals.SMTPPassword;
                 SMTPFrom = "webservices@mailer.example";
                 SMTPTo = "weberrors@mailer.example";
 				SMTPSecure = true;

@@ -99,11 +99,12 @@ namespace TalveRa.JalbeTec
             }
             else
             {
-                // Fixed credentials fill in only when both user and password are empty.
+                // The default login of the program's config fills in only when both user and password
+                // are empty.
                 if (UserID == "" && Pwd == "")
                 {
-                    UserID = @"cardman";
-                    Pwd = @"<default-password>";
+                    UserID = PSGlobals.DefaultLogin;
+                    Pwd = PSGlobals.DefaultPassword;
                 }
                 conStringPartOne += @";User Id=" + UserID + @";Password=" + Pwd;
             }

@@ -83,8 +83,8 @@ namespace TalveRa.JalbeTec
                 Provider = PSGlobals.getDefaultProvider();
             if (!Trusted && UserID == "" && Pwd == "")
             {
-                UserID = @"cardman";
-                Pwd = @"<default-password>";
+                UserID = PSGlobals.DefaultLogin;
+                Pwd = PSGlobals.DefaultPassword;
             }
 
             var config = PSGlobals.appSettings.NewConnection(strSourceName);

@@ -35,6 +35,7 @@ namespace TalveRa.JalbeTec.Tests
             var server = "127.0.0.1," + standIns.SqlPort;
             StandIns.Scalar(PSGlobals.SystemDSN, "insert into SYSTEM(TYPE, KEYFIELD, SUBKEY, BUFFER) values ('C', 'COMPANYNAME', 'B', @p0)", Crypto.StringEncrypt("Beta"));
             var dsn = PSGlobals.DSN;
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Exponential", false);     // no connection copies of another test
             // Only the hosts and mail stay: the connections and the folder are asked for.
             File.WriteAllText(Path.Combine(folder, "CMSettings.xml"), System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(Path.Combine(folder, "CMSettings.xml")), "<Connection ID=\"(System Data Source|Company Data Source|Internet Services)\"[^>]*/>", ""));
             StandIns.Scalar(dsn, "delete from COMPANY");

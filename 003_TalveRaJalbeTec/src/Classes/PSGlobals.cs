@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using Exponential.Shared.Utility;
@@ -52,6 +53,13 @@ namespace TalveRa.JalbeTec.Classes
 
         public static bool PasswordEncrypt = false;
         public static string DatabaseGUID = null;
+
+        // The login that a connection without user and password uses, and the password of the
+        // built-in mail account, from the program's config. They are read once at start-up, since
+        // Mono's web service client later swaps the config that ConfigurationManager reads.
+        public static readonly string DefaultLogin = ConfigurationManager.AppSettings["DefaultLogin"];
+        public static readonly string DefaultPassword = ConfigurationManager.AppSettings["DefaultPassword"];
+        public static readonly string SMTPPassword = ConfigurationManager.AppSettings["SMTPPassword"];
 
         private static string[] providers = new string[] { "MSOLEDBSQL", "SQLNCLI11", "SQLNCLI10", "SQLOLEDB.1" };
         private static string defprovider = "SQLOLEDB.1";
@@ -462,12 +470,12 @@ namespace TalveRa.JalbeTec.Classes
                 dsn = dsn + ";Integrated Security=SSPI";
             else
             {
-                // When neither a login nor a password is given, built-in fallback credentials are
-                // used, so SQL authentication never goes out with empty credentials.
+                // When neither a login nor a password is given, the default login of the program's
+                // config (DefaultLogin, DefaultPassword) is used.
                 if (uid == "" && pwd == "")
                 {
-                    uid = "cardman";
-                    pwd = "<default-password>";
+                    uid = DefaultLogin;
+                    pwd = DefaultPassword;
                 }
                 dsn = dsn + ";User Id=" + uid + ";Password=" + pwd;
             }
@@ -494,8 +502,8 @@ namespace TalveRa.JalbeTec.Classes
             {
                 if (uid == "" && pwd == "")
                 {
-                    uid = "cardman";
-                    pwd = "<default-password>";
+                    uid = DefaultLogin;
+                    pwd = DefaultPassword;
                 }
                 dsn = dsn + ";User Id=" + uid + ";Password=" + pwd;
             }

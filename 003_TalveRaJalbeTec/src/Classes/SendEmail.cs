@@ -123,7 +123,7 @@ public class SendEmail
             SMTPServer = "smtp.office365.com";
             SMTPPort = 587;
             SMTPUser = "webservices@mailer.example";
-            SMTPPassword = "<SMTP_PASSWORD>";
+            SMTPPassword = PSGlobals.SMTPPassword;
             SMTPFrom = "webservices@mailer.example";
             if (string.IsNullOrWhiteSpace(SMTPTo))
             {
