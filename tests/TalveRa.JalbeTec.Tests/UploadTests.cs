@@ -194,8 +194,10 @@ namespace TalveRa.JalbeTec.Tests
             Sql("create table webExTypes(Flag bit, Missing bit, Amount money, Rate decimal(18, 4), Ratio float, Count int, Empty int, Made datetime, Never datetime, Text nvarchar(50), Blob varbinary(10), password varchar(20))");
             Sql("insert into webExTypes values (1, null, 12.5, 0.1234, 2.5, 42, null, '2024-12-31 23:59:58', null, @p0, @p1, 'secret')", "a/b\tc\r\nd", new byte[] { 1, 2 });
 
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");     // a machine whose dates use '.'
             try { Upload("Types", 0, false, true); }
-            finally { PSGlobals.PasswordEncrypt = false; }
+            finally { PSGlobals.PasswordEncrypt = false; Thread.CurrentThread.CurrentCulture = culture; }
 
             var raw = File.ReadAllLines(Path.Combine(standIns.PortalFolder, site, "uploads", "ZZTypes.txt"));
             Assert.Equal("Flag|bit\tMissing|bit\tAmount|money\tRate|decimal\tRatio|float\tCount|int\tEmpty|int\tMade|datetime\tNever|datetime\tText|nvarchar\tBlob|varbinary\tpassword|varchar", raw[0]);

@@ -273,7 +273,7 @@ public class SendTable
                                     }
                                     else
                                     {
-                                        TabHeader += $"#{Convert.ToDateTime(SQLDataRead[i]):dd/MM/yyyy HH:mm:ss}#";
+                                        TabHeader += "#" + Convert.ToDateTime(SQLDataRead[i]).ToString("dd/MM/yyyy HH:mm:ss", DateTimeFormatInfo.InvariantInfo) + "#";
                                     }
                                     break;
                                 case "int":
