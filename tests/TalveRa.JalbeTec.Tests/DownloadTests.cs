@@ -41,10 +41,13 @@ namespace TalveRa.JalbeTec.Tests
             return Directory.Exists(folder) && Directory.EnumerateFiles(folder).Any();
         }
 
-        /// <summary>As Program.Main runs /DOWNLOAD: DownloadAllTask, then the locks cleared.</summary>
-        void DownloadAll()
+        /// <summary>As Program.Main runs /DOWNLOAD: DownloadAllTask, then the locks cleared; culture is the machine's, if given.</summary>
+        void DownloadAll(string culture = null)
         {
-            using (var control = new WebSiteControl()) control.DownloadAllTask();
+            var machine = Thread.CurrentThread.CurrentCulture;
+            if (culture != null) Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(culture);
+            try { using (var control = new WebSiteControl()) control.DownloadAllTask(); }
+            finally { Thread.CurrentThread.CurrentCulture = machine; }
             UtilityFunctions.ClearDownload(PSGlobals.DSN);
             UtilityFunctions.ClearUploadRunning(PSGlobals.DSN);
         }
@@ -105,7 +108,8 @@ namespace TalveRa.JalbeTec.Tests
             Queue("GEVisits", "Account|VisitDate|Rating|Score|Done|VisitGUID|Comment|VisitDay|Unknown",
                 "ACC1|2024-03-04T05:06:07|4|4.5|Y|0b5d7a4e-52a1-4a5c-9d8f-3e2c1b0a9f87|Good|20240304|x", "short|row");
 
-            DownloadAll();
+            DownloadAll("de-DE");       // decimals keep '.' on a machine that writes ','
+
 
             Assert.Equal(1, Sql("select count(*) from webDataVisits"));
             Assert.Equal(new DateTime(2024, 3, 4, 5, 6, 7), Sql("select VisitDate from webDataVisits where Account = 'ACC1' and Rating = 4 and Score = 4.5 and Done = 1"));
@@ -144,13 +148,14 @@ namespace TalveRa.JalbeTec.Tests
                 "1001|ACC1|REP1|R|PO1|31/12/2024 10:11:12|2025-01-05|Leave at|" + "|A24|12.5|3||Z|A24|D300|1|0|0||||||",
                 "1002|ACC2|REP1|R|PO2|2025-02-03 04:05:06|2025-02-10|second|C|A24||||D|A24|D100|1|1.2|1.1||||||");
 
-            DownloadAll();
+            DownloadAll("de-DE");       // decimals keep '.' on a machine that writes ','
 
             var order = Sql("select OrderNo from WEBORDERHEADERS where Account = 'ACC1' and OrderType = 'L'");
             Assert.Equal(1, Sql("select count(*) from WEBORDERLINES where OrderNo = @p0 and LineType = 'ORDER' and Design = 'D100' and NewUnits = 5", order));
             Assert.Equal("Ring first", Sql("select Notes from WEBORDERHEADERS where OrderNo = @p0", order));
             Assert.Equal(new DateTime(2024, 12, 31, 10, 11, 12), Sql("select OrderDate from WEBORDERHEADERS where OrderNo = @p0", order));
             Assert.Equal("$WS00001001", Sql("select ExtOrderNo from WEBORDERHEADERS where OrderNo = @p0", order));
+            Assert.Equal(12.5m, Sql("select PaymentValue from WEBORDERHEADERS where OrderNo = @p0", order));
             var tickets = Sql("select OrderNo from WEBORDERHEADERS where Account = 'ACC1' and OrderType = 'T'");
             Assert.Equal("SCAN1", Sql("select ScanLine from WEBORDERLINES where OrderNo = @p0 and LineType = 'TICKET' and Pocket = 4 and DNR = 1", tickets));
             Assert.Equal(0, Sql("select count(*) from WEBORDERLINES where Design = 'D300'"));   // invalid line type
@@ -191,12 +196,14 @@ namespace TalveRa.JalbeTec.Tests
         [Fact]
         public void AFailedLoadStaysInThePortalQueue()
         {
-            Queue("GECustomers", "changetype|account|customeruid|name", "A|ACC7|not a number|Shop");
+            UtilityFunctions.SaveSetting(dsn, "WSN3", "Y");
+            Queue("CH", "Type|Code|Value|Code2|Code3|User|WebChangeDate|LogDate", "x|ACC1|Main St|||web||", "3|ACC2|High St|||web||");
+            Queue("NO", "Account|CreateDate|GUID|Rep|RepType|last_modified|is_deleted|Notes", "ACC1|2024-01-01|g1|REP1|R|" + DateTime.UtcNow.AddMinutes(1).ToString("yyyy-MM-dd HH:mm:ss") + "|0|not base64");
 
             DownloadAll();
 
-            Assert.True(Queued("GECustomers"));
-            Assert.Equal(0, Sql("select count(*) from CUSTOMER"));
+            Assert.True(Queued("CH"));
+            Assert.Equal(0, Sql("select count(*) from webLoadLog where Event = 'webNotesDownloadComplete'"));   // the notes come again
         }
 
         [Fact]
@@ -235,6 +242,10 @@ namespace TalveRa.JalbeTec.Tests
             Assert.False(Queued("SS") || Queued("ST"));
             Assert.Contains("Extract EXTRACT", standIns.PortalCalls(site));
             Assert.Contains("RemoveExtracted REMOVEEXTRACTED", standIns.PortalCalls(site));
+
+            Queue("SS", "x|Ref|InvoiceNo|Account|Season|Design|SalesDate|QuantitySold|Wholesale|Retail", "0|R2|INV2");
+            ws.GetShopSales();
+            Assert.True(Queued("SS"));      // a row not loaded keeps the extract
         }
 
         [Fact]

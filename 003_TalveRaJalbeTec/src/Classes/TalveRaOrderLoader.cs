@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -267,7 +268,7 @@ namespace TalveRa.JalbeTec.Classes
                                 PaymentRef = GetStringItem(strTok, "PaymentRef", dict);
 
                                 string sPaymentValue = GetStringItem(strTok, "PaymentValue", dict);
-                                decimal.TryParse(sPaymentValue, out PaymentValue);
+                                decimal.TryParse(sPaymentValue, NumberStyles.Number, CultureInfo.InvariantCulture, out PaymentValue);
 
                                 PaymentStatus = GetStringItem(strTok, "PaymentStatus", dict);
                                 PaymentIndicator = 0;
@@ -306,7 +307,7 @@ namespace TalveRa.JalbeTec.Classes
                                 CreditReason = GetStringItem(strTok, "CreditReason", dict);
                                 HOfferCode = GetStringItem(strTok, "HOfferCode", dict);
                                 var sHOfferDiscount = GetStringItem(strTok, "HOfferDiscount", dict);
-                                decimal.TryParse(sHOfferDiscount, out HOfferDiscount);
+                                decimal.TryParse(sHOfferDiscount, NumberStyles.Number, CultureInfo.InvariantCulture, out HOfferDiscount);
                                 OrderCode = GetStringItem(strTok, "OrderCode", dict);
                                 var sVisitGUID = GetStringItem(strTok, "VisitGUID", dict);
                                 if (Guid.TryParse(sVisitGUID, out var tempVisitGUID))
@@ -1396,7 +1397,7 @@ namespace TalveRa.JalbeTec.Classes
                     if (UseOHOrderCharge)
                     {
                         // An order charge that does not parse is sent as 0.
-                        decimal.TryParse(strOrderCharge, out var cursngOrderCharge);
+                        decimal.TryParse(strOrderCharge, NumberStyles.Number, CultureInfo.InvariantCulture, out var cursngOrderCharge);
                         cmd.Parameters.AddWithValue("@OrderCharge", cursngOrderCharge);
                         var iAtShow = 0;
                         var strTemp = strAtShow.ToUpper();
@@ -1555,7 +1556,7 @@ namespace TalveRa.JalbeTec.Classes
 
                     cmd.Parameters.AddWithValue("@UserName", strUserName.Left(50));
 
-                    decimal.TryParse(strOrderCharge, out var cursngOrderCharge);
+                    decimal.TryParse(strOrderCharge, NumberStyles.Number, CultureInfo.InvariantCulture, out var cursngOrderCharge);
                     cmd.Parameters.AddWithValue("@OrderCharge", cursngOrderCharge);
 
                     cmd.Parameters.AddWithValue("@Extra1", Extra1.Left(100));
@@ -1663,7 +1664,7 @@ namespace TalveRa.JalbeTec.Classes
 
                     cmd.Parameters.AddWithValue("@UserName", strUserName.Left(50));
 
-                    decimal.TryParse(strOrderCharge, out var cursngOrderCharge);
+                    decimal.TryParse(strOrderCharge, NumberStyles.Number, CultureInfo.InvariantCulture, out var cursngOrderCharge);
                     cmd.Parameters.AddWithValue("@OrderCharge", cursngOrderCharge);
 
                     cmd.Parameters.AddWithValue("@Extra1", Extra1.Left(100));
@@ -1769,7 +1770,7 @@ namespace TalveRa.JalbeTec.Classes
 
                     cmd.Parameters.AddWithValue("@UserName", strUserName.Left(50));
 
-                    decimal.TryParse(strOrderCharge, out var cursngOrderCharge);
+                    decimal.TryParse(strOrderCharge, NumberStyles.Number, CultureInfo.InvariantCulture, out var cursngOrderCharge);
                     cmd.Parameters.AddWithValue("@OrderCharge", cursngOrderCharge);
 
                     cmd.Parameters.AddWithValue("@Extra1", Extra1.Left(100));

@@ -1147,6 +1147,8 @@ namespace TalveRa.JalbeTec.Classes
 
         bool ProcessShopSales(string strFileName, SqlConnection SQLConnection)
         {
+            // False when a row was not loaded, so GetShopSales leaves the extract on the site.
+            var loaded = true;
             try
             {
                 using (StreamReader fs = new StreamReader(strFileName))
@@ -1208,7 +1210,8 @@ namespace TalveRa.JalbeTec.Classes
                                 strSalesDate, intQuantitySold, strInvoceNo, Wholesale, Retail, intFranQuantitySold))
                             {
                                     // The first failed insert stops the loop, and the remaining
-                                    // rows are left unloaded. The method still returns true.
+                                    // rows are left unloaded.
+                                    loaded = false;
                                     break;
                             }
 
@@ -1220,6 +1223,7 @@ namespace TalveRa.JalbeTec.Classes
             catch (Exception ex)
             {
                 Logger.Warn(ex, "Process Shop Sales");
+                loaded = false;
             }
             // rename the processed file
             try
@@ -1235,7 +1239,7 @@ namespace TalveRa.JalbeTec.Classes
                 Logger.Error(ex, "Process Shop Sales");
             }
 
-            return true;
+            return loaded;
         }
 
         bool ProcessVanStock(string strFileName, SqlConnection SQLConnection)
@@ -1244,6 +1248,8 @@ namespace TalveRa.JalbeTec.Classes
         }
         bool ProcessDataChanges(string strFileName, SqlConnection SQLConnection)
         {
+            // False when a row was not loaded, so GetChanges leaves the extract on the site.
+            var loaded = true;
             try
             {
                 // The procedure's parameters are probed on each run, because ChangeData sends
@@ -1310,10 +1316,10 @@ namespace TalveRa.JalbeTec.Classes
                                 }
                                 var uLogDate = GetStringItem(strCurrentRow, "LogDate", dict);
 
-                                // Per-row failures are logged inside ChangeData and ignored here.
-                                // The method still returns true, so the caller acknowledges the
-                                // extract even if rows failed.
-                                ChangeData(SQLConnection, intType, strCode, strValue, strCode2, strCode3, strUser, strWebChangeDate);
+                                // Per-row failures are logged inside ChangeData. The later rows are
+                                // still loaded, but the extract is not acknowledged.
+                                if (!ChangeData(SQLConnection, intType, strCode, strValue, strCode2, strCode3, strUser, strWebChangeDate))
+                                    loaded = false;
                             }
 
                             strLine = fs.ReadLine();
@@ -1327,7 +1333,7 @@ namespace TalveRa.JalbeTec.Classes
             catch (Exception ex)
             {
                 Logger.Error(ex, "Process Data Changes Error");
-                
+                loaded = false;
             }
 
             // rename the processed file
@@ -1347,9 +1353,7 @@ namespace TalveRa.JalbeTec.Classes
                 
             }
 
-            // Always returns true, even after read or database errors, so GetChanges always sends
-            // REMOVEEXTRACTED once the download itself succeeded.
-            return true;
+            return loaded;
         }
 
         bool ProcessStockTransactions(string strFileName, SqlConnection SQLConnection)
@@ -1443,6 +1447,8 @@ namespace TalveRa.JalbeTec.Classes
         
         bool ProcessNotes(string strFileName, SqlConnection SQLConnection)
         {
+            // False when a row was not loaded, so GetNotes keeps the completion time where it was.
+            var loaded = true;
             try
             {
                 using (StreamReader fs = new StreamReader(strFileName))
@@ -1507,9 +1513,8 @@ namespace TalveRa.JalbeTec.Classes
                                         
                                         string strNotes = GetStringItem(strCurrentRow, "Notes", dict);
                                         // A Notes value that is not valid Base64 throws. The inner
-                                        // catch then ends the whole file, but the method still
-                                        // returns true, so webNotesDownloadComplete runs and the
-                                        // start time moves forward.
+                                        // catch then ends the whole file and the method returns
+                                        // false, so the start time stays and the notes come again.
                                         paramNotes.Value = Convert.FromBase64String(strNotes);
 
                                         cmdInsertUpdateData.ExecuteNonQuery();
@@ -1523,7 +1528,7 @@ namespace TalveRa.JalbeTec.Classes
                         catch (Exception ex)
                         {
                             Logger.Error(ex, "Process Notes Error");
-
+                            loaded = false;
                         }
                     }
                 }
@@ -1531,7 +1536,7 @@ namespace TalveRa.JalbeTec.Classes
             }
             catch (Exception ex)
             {
-                // Only failures opening the file or connection return false here, which keeps the
+                // Failures opening the file or connection return false here, which keeps the
                 // completion timestamp from advancing.
                 Logger.Warn(ex, "Process Notes Error");
                 return false;
@@ -1546,7 +1551,7 @@ namespace TalveRa.JalbeTec.Classes
             {
                 Logger.Warn(ex, "Process Notes Error");
             }
-            return true;
+            return loaded;
         }
 
         class tabledef
@@ -1801,10 +1806,7 @@ namespace TalveRa.JalbeTec.Classes
                                             {
                                                 strItem = GetStringItem(strCurrentRow, col.colname, dict);
                                                 decimal cfloat;
-                                                // This parse uses the current culture, unlike the
-                                                // invariant-culture parses elsewhere, so a "1.5"
-                                                // input depends on the machine's locale.
-                                                if (!decimal.TryParse(strItem, out cfloat))
+                                                if (!decimal.TryParse(strItem, NumberStyles.Number, CultureInfo.InvariantCulture, out cfloat))
                                                 {
                                                     cfloat = 0;
                                                 }                                            
