@@ -22,6 +22,9 @@ namespace TalveRa.JalbeTec
         #region Global Event Handlers
         public void OK_Button_Click(object sender, EventArgs e)
         {
+            // With no company to choose, OK does nothing and Cancel is left.
+            if (cboCompanies.SelectedItem == null)
+                return;
             strSelLetter = cboCompanies.SelectedItem.ToString();
             // Items are built as a two-character code padded with spaces and then " - name", so
             // the first two characters are the code, e.g. "A  - name" gives "A ".
@@ -83,8 +86,9 @@ namespace TalveRa.JalbeTec
             }
 
 
-            // If the query returns no rows, this throws because index 0 does not exist.
-            cboCompanies.SelectedIndex = 0;
+            // With no company rows the list stays empty and nothing is selected.
+            if (cboCompanies.Items.Count > 0)
+                cboCompanies.SelectedIndex = 0;
 
             return true;
         }

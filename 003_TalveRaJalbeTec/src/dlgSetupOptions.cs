@@ -140,6 +140,11 @@ namespace TalveRa.JalbeTec
                     PSGlobals.appSettings.AddAttribute(node, "Subject", "CM Web Link Error Report");
                 }
 
+                // The node may lack EncPassword or any other attribute that loading treats as
+                // optional, and the `!` on the lines below would throw a NullReferenceException
+                // without it.
+                foreach (var name in new[] { "Server", "Port", "User", "EncPassword", "From", "To", "Subject", "Secure" })
+                    if (node.Attributes![name] == null) PSGlobals.appSettings.AddAttribute(node, name, "");
                 node.Attributes!["Server"]!.Value = EMailServer.Text;
                 // Empty, non-numeric or zero input saves as port 25. For example, "abc" gives 25
                 // and "587" stays 587.
@@ -150,9 +155,6 @@ namespace TalveRa.JalbeTec
                 // The clear-text Password is dropped so the password is stored only as
                 // EncPassword.
                 if (node.Attributes!["Password"] != null) node.Attributes.RemoveNamedItem("Password");
-                // The node may lack EncPassword, and the `!` on the next line would throw a
-                // NullReferenceException without it.
-                if (node.Attributes!["EncPassword"] == null) PSGlobals.appSettings.AddAttribute(node, "EncPassword", "");
                 node.Attributes!["EncPassword"]!.Value = Crypto.StringEncrypt(EMailPassword.Text);
                 node.Attributes!["From"]!.Value = EMailFrom.Text;
                 node.Attributes["To"]!.Value = EMailTo.Text;

@@ -90,6 +90,15 @@ namespace TalveRa.JalbeTec.Tests
             });
             Assert.Equal(new[] { "dlgLicenseKey" }, seen);
             Assert.Equal(guid, UtilityFunctions.ReadSettings(dsn, "GUID"));
+
+            seen.Clear();
+            StandIns.Scalar(PSGlobals.SystemDSN, "delete from SYSTEM where KEYFIELD = 'COMPANYNAME'");
+            TestSupport.OnUiThread(() =>
+            {
+                TestSupport.WhenShown<dlgPickCompany>(d => { Note(d); Assert.Empty(d.cboCompanies.Items); d.OK_Button_Click(null, EventArgs.Empty); d.Cancel_Button_Click(null, EventArgs.Empty); });
+                TestSupport.RunMain("/A:" + folder);
+            });
+            Assert.Equal(new[] { "dlgPickCompany" }, seen);     // no company yet: an empty choice
             NLog.LogManager.Configuration = null;
         }
 
@@ -202,6 +211,7 @@ namespace TalveRa.JalbeTec.Tests
             standIns.NewLinkedCompany(standIns.NewSite(null));
             var dsn = PSGlobals.DSN;
             UtilityFunctions.SaveSetting(dsn, "8010", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            PSGlobals.appSettings.GetConnection("@", "SMTP Settings").Attributes.RemoveNamedItem("Subject");     // optional when read
 
             TestSupport.OnUiThread(() =>
             {
@@ -228,6 +238,7 @@ namespace TalveRa.JalbeTec.Tests
             var smtp = PSGlobals.appSettings.GetConnection("@", "SMTP Settings");
             Assert.Equal("mailpw", Crypto.StringDecrypt(smtp.Attributes["EncPassword"].Value));
             Assert.Null(smtp.Attributes["Password"]);
+            Assert.Equal("CM Web Link Error Report", smtp.Attributes["Subject"].Value);
         }
 
         [Fact]
