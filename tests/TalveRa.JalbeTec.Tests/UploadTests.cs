@@ -148,6 +148,8 @@ namespace TalveRa.JalbeTec.Tests
             Stock(1, "A24", "D100");
             Sql("insert into webCustomer(Account, Name) values ('C1', 'Shop')");
             Image("A24", "D100", 0, new byte[] { 9 }, DateTime.Now);
+            UtilityFunctions.SaveSetting(dsn, "WSN3", "Y");
+            Sql("insert into webNotes(Account, Rep, Notes) values ('C1', 'R1', 'call back')");
             using var control = new WebSiteControl();
             void WaitForJob() { for (var i = 0; i < 600 && control.isRunning(); i++) Thread.Sleep(100); }
 
@@ -157,6 +159,11 @@ namespace TalveRa.JalbeTec.Tests
             Assert.NotNull(standIns.PortalTable(site, "Stock").rows);
             Assert.Null(standIns.PortalTable(site, "Customer").rows);
             Assert.Equal(new byte[] { 9 }, PortalImage("A24", "D100", 0));
+
+            Assert.True(control.UploadNotes());
+            WaitForJob();
+            Assert.Equal("call back", standIns.PortalTable(site, "Notes").rows.Single()[3]);
+            Assert.Null(standIns.PortalTable(site, "Customer").rows);       // the notes alone
 
             Assert.True(control.UploadCustomerAndAttributes());
             WaitForJob();

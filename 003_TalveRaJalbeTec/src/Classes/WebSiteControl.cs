@@ -130,7 +130,8 @@ namespace TalveRa.JalbeTec.Classes
                 ws_Control = null;
             }
 
-            if (dataTask != null)
+            // A task still running can't be disposed; it is left to finish.
+            if (dataTask != null && dataTask.IsCompleted)
             {
                 dataTask.Dispose();
                 dataTask = null;
@@ -778,7 +779,7 @@ namespace TalveRa.JalbeTec.Classes
 
             informjobstart("NOTES");
             WebSiteUpload.CancelUpload = false;
-            // here pass blank subset as allow all tables
+            // A blank subset with notes sends the notes alone.
             dataTask = new Task((obj) => { UploadData("", 0, true, false); JobComplete("Upload Notes"); }, "NOTES");
             dataTask.Start();
 
@@ -907,7 +908,7 @@ namespace TalveRa.JalbeTec.Classes
             }
             // Each step below is followed by a cancel check that clears the running mark, so a
             // cancelled upload does not leave the database marked as busy.
-            if (SubSet.Length > 0)
+            if (SubSet.Length > 0 || incNotes)
             {
                 if (!PreLoadDisabled)
                 {
@@ -957,6 +958,10 @@ namespace TalveRa.JalbeTec.Classes
                                 ws.UploadNotesOnly();
                             }
                         }
+                    }
+                    else if (incNotes)
+                    {
+                        ws.UploadNotesOnly();
                     }
                 }
 
