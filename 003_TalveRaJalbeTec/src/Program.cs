@@ -461,6 +461,13 @@ namespace TalveRa.JalbeTec
                             }
                             catch
                             {
+                                // A download that fails is told as a missing file is, and the
+                                // start goes on.
+                                if (!File.Exists(Path.Combine(PSGlobals.InternetServices, Path.GetFileName(strFileName))))
+                                {
+                                    MessageBox.Show("Unable to download new version", "CM Web Link Upgrade", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                                    bexit = false;
+                                }
                             }
                         }
                         if (ModelDialogResult == DialogResult.No)

@@ -91,6 +91,17 @@ namespace TalveRa.JalbeTec.Tests
                 Run(DialogResult.Yes);
                 Assert.Equal(new[] { "CM Web Link Upgrade" }, seen);
                 Assert.Equal("installer", File.ReadAllText(installer));
+
+                seen.Clear();
+                File.Delete(installer);
+                File.Delete(Path.Combine(updates, "JalbeTecSetup.exe"));       // the download fails
+                TestSupport.OnUiThread(() =>
+                {
+                    TestSupport.WhenShown<Form>(f => { seen.Add(f.Text); TestSupport.WhenShown<Form>(m => { seen.Add(m.Text); m.Close(); }, m => m != f && m.GetType().Name == "MessageBoxForm"); f.DialogResult = DialogResult.Yes; }, f => f.GetType().Name == "MessageBoxForm");
+                    TestSupport.WhenShown<dlgLicenseKey>(d => { seen.Add(d.GetType().Name); d.Cancel_Button_Click(null, EventArgs.Empty); });
+                    TestSupport.RunMain("/A:" + folder, "/D:A");
+                });
+                Assert.Equal(new[] { "CM Web Link Upgrade", "CM Web Link Upgrade", "dlgLicenseKey" }, seen);     // told, and the start goes on
             }
             finally
             {
