@@ -284,7 +284,7 @@ namespace TalveRa.JalbeTecExt.ProcessData
 
         /// <summary>
         /// The whole file is read through one StreamReader. Exceptions raised by a single Create,
-        /// Update or Delete call are caught in that method, so only header, read or parse errors
+        /// Update or Delete call are caught in that method, so only header, read or lookup errors
         /// reach the catch here.
         /// </summary>
         private bool ProcessData(string strFileName, string dataname, SqlConnection conn)
@@ -320,13 +320,12 @@ namespace TalveRa.JalbeTecExt.ProcessData
                         {
                             var ChangeType = GetStringItem(strLine, "changetype", dict);
                             var Account = GetStringItem(strLine, "account", dict);
-                            // int.Parse throws on an empty or non-numeric customeruid. The outer
-                            // catch then ends the whole file, and any later lines are not read.
-                            var CustomerUID = int.Parse(GetStringItem(strLine, "customeruid", dict));
+                            // An empty or non-numeric customeruid reads as 0, so the line is matched
+                            // by its account alone.
+                            int.TryParse(GetStringItem(strLine, "customeruid", dict), out var CustomerUID);
 
-                            // A null result means no row was found, but it is also what
-                            // ReadCustomer returns after a query error. In both cases a line that
-                            // is not marked "D" goes on to CreateCustomer.
+                            // A null result means no row was found, and a line that is not marked
+                            // "D" goes on to CreateCustomer. A query error ends the file instead.
                             var dt = ReadCustomer(Account, CustomerUID, conn);
                             // A "D" line is handled by DeleteCustomer whether or not a row was
                             // found. For an unknown UID the UPDATE simply matches zero rows. The
@@ -407,8 +406,9 @@ namespace TalveRa.JalbeTecExt.ProcessData
             }
             catch (Exception e)
             {
+                // Thrown on, so a failed lookup is not taken for a new customer.
                 Logger.Error(e, "ReadCustomer Error");
-                return null;
+                throw;
             }
         }
 
@@ -692,8 +692,13 @@ namespace TalveRa.JalbeTecExt.ProcessData
                                     GetBitItem(strLine, FieldName, dict, true));
                                 break;
                             case "accclosed":
-                                doUpdate |= AddUpdateBit(command, strUpdFields, dr, "ACCCLOSED",
-                                    GetBitItem(strLine, FieldName, dict, true));
+                                var closed = GetBitItem(strLine, FieldName, dict, true);
+                                // Closing also dates the close, as insert and delete do.
+                                if (AddUpdateBit(command, strUpdFields, dr, "ACCCLOSED", closed))
+                                {
+                                    doUpdate = true;
+                                    if (closed) strUpdFields.Append(", ACCCLOSEDDATE = getdate()");
+                                }
                                 break;
                             case "assocacc":
                                 doUpdate |= AddUpdateString(command, strUpdFields, dr, "ASSOCACC",

@@ -125,6 +125,7 @@ namespace TalveRa.JalbeTec.Tests
             Sql("insert into CUSTOMER(ACCOUNT, NAME) values ('ACC2', 'Other')");
             var uid1 = Sql("select UID from CUSTOMER where ACCOUNT = 'ACC1'");
             Queue("GECustomers", "changetype|account|customeruid|name|onhold|warehouse",
+                "A|ACC4||No UID|0|1",          // matched by account alone, and the file goes on
                 "U|ACC1|999|New name|1|3",     // found by account: the row read is changed
                 "A|ACC3|0|Brand new|0|2",
                 "D|ACC2|" + Sql("select UID from CUSTOMER where ACCOUNT = 'ACC2'") + "|||");
@@ -137,6 +138,7 @@ namespace TalveRa.JalbeTec.Tests
             Assert.Equal((short)2, Sql("select WAREHSE from CUSTOMER where ACCOUNT = 'ACC3'"));
             Assert.Equal(true, Sql("select ACCCLOSED from CUSTOMER where ACCOUNT = 'ACC2'"));
             Assert.Equal("Other", Sql("select NAME from CUSTOMER where ACCOUNT = 'ACC2'"));
+            Assert.Equal("No UID", Sql("select NAME from CUSTOMER where ACCOUNT = 'ACC4'"));
         }
 
         [Fact]
