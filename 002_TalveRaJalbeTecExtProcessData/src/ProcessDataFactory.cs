@@ -40,7 +40,7 @@ namespace TalveRa.JalbeTecExt.ProcessData
 
         /// <summary>
         /// Reads only the first line of the reader and maps each lower-cased, pipe-separated column
-        /// name to its index. Returns null when the reader is empty.
+        /// name to its index; a repeated name keeps its last index. Returns null when the reader is empty.
         /// </summary>
         protected static Dictionary<string, int> HeaderLineToDictionary(TextReader fs)
         {
@@ -58,7 +58,7 @@ namespace TalveRa.JalbeTecExt.ProcessData
 
             var dict = new Dictionary<string, int>();
             for (var i = 0; i <= strLine.Length - 1; i++)
-                dict.Add(strLine[i].ToLower(), i);
+                dict[strLine[i].ToLower()] = i;
             return dict;
         }
 
@@ -95,9 +95,7 @@ namespace TalveRa.JalbeTecExt.ProcessData
         {
             try
             {
-                // Unboxes the stored column as short, so it only suits smallint columns; any other
-                // column type throws and is logged, and then no change is added.
-                var currentvalue = (short)dr[FieldName];
+                var currentvalue = Convert.ToInt32(dr[FieldName]);
                 if (newvalue != currentvalue)
                 {
                     sql.Append(", " + FieldName + " = @" + FieldName);
@@ -141,9 +139,8 @@ namespace TalveRa.JalbeTecExt.ProcessData
         {
             try
             {
-                // A DBNull column fails the cast and lands in the catch, so a null field is never
-                // updated from here.
-                var currentvalue = (string)dr[FieldName];
+                // A DBNull column reads as empty, so a supplied value replaces it.
+                var currentvalue = dr.IsNull(FieldName) ? "" : (string)dr[FieldName];
                 if (newvalue != currentvalue)
                 {
                     sql.Append(", " + FieldName + " = @" + FieldName);

@@ -105,7 +105,7 @@ namespace TalveRa.JalbeTec.Tests
         [Fact]
         public void GenericDataSetsFillTheirWebDataTable()
         {
-            Queue("GEVisits", "Account|VisitDate|Rating|Score|Done|VisitGUID|Comment|VisitDay|Unknown",
+            Queue("GEVisits", "Account|VisitDate|Rating|Score|Done|VisitGUID|Comment|VisitDay|Unknown|",
                 "ACC1|2024-03-04T05:06:07|4|4.5|Y|0b5d7a4e-52a1-4a5c-9d8f-3e2c1b0a9f87|Good|20240304|x", "short|row");
 
             DownloadAll("de-DE");       // decimals keep '.' on a machine that writes ','
@@ -124,17 +124,19 @@ namespace TalveRa.JalbeTec.Tests
             Sql("insert into CUSTOMER(ACCOUNT, NAME, ON_HOLD) values ('ACC1', 'Old name', 0)");
             Sql("insert into CUSTOMER(ACCOUNT, NAME) values ('ACC2', 'Other')");
             var uid1 = Sql("select UID from CUSTOMER where ACCOUNT = 'ACC1'");
-            Queue("GECustomers", "changetype|account|customeruid|name|onhold|warehouse",
-                "A|ACC4||No UID|0|1",          // matched by account alone, and the file goes on
-                "U|ACC1|999|New name|1|3",     // found by account: the row read is changed
-                "A|ACC3|0|Brand new|0|2",
-                "D|ACC2|" + Sql("select UID from CUSTOMER where ACCOUNT = 'ACC2'") + "|||");
+            Queue("GECustomers", "changetype|account|customeruid|name|onhold|warehouse|accemail|website|",
+                "A|ACC4||No UID|0|1||",          // matched by account alone, and the file goes on
+                "U|ACC1|999|New name|1|3|1|www.shop",     // found by account: the row read is changed
+                "A|ACC3|0|Brand new|0|2||",
+                "D|ACC2|" + Sql("select UID from CUSTOMER where ACCOUNT = 'ACC2'") + "|||||");
 
             DownloadAll();
 
             Assert.Equal("New name", Sql("select NAME from CUSTOMER where UID = @p0", uid1));
             Assert.Equal(true, Sql("select ON_HOLD from CUSTOMER where UID = @p0", uid1));
             Assert.Equal(1, Sql("select VERSION from CUSTOMER where UID = @p0", uid1));
+            Assert.Equal(true, Sql("select ACCEMAIL from CUSTOMER where UID = @p0", uid1));      // not a smallint column
+            Assert.Equal("www.shop", Sql("select WEBSITE from CUSTOMER where UID = @p0", uid1));  // was NULL
             Assert.Equal((short)2, Sql("select WAREHSE from CUSTOMER where ACCOUNT = 'ACC3'"));
             Assert.Equal(true, Sql("select ACCCLOSED from CUSTOMER where ACCOUNT = 'ACC2'"));
             Assert.Equal("Other", Sql("select NAME from CUSTOMER where ACCOUNT = 'ACC2'"));

@@ -2445,7 +2445,7 @@ namespace TalveRa.JalbeTec.Classes
         /// Reads the header line and maps each lower-cased column name to its index. It returns
         /// null only when the file is empty. The appended "|" adds an empty-name column, so
         /// dict.Count is one more than the real columns, and data rows get the same extra element.
-        /// A duplicate header name makes Add throw.
+        /// A repeated header name keeps its last index.
         /// </summary>
         static Dictionary<string, int> HeaderLineToDictionary(TextReader fs)
         {
@@ -2458,7 +2458,7 @@ namespace TalveRa.JalbeTec.Classes
             var dict = new Dictionary<string, int>();
             for (var ii = 0; ii <= strCurrentRows.Length - 1; ii++)
             {
-                dict.Add(strCurrentRows[ii].ToLower(), ii);
+                dict[strCurrentRows[ii].ToLower()] = ii;
             }
 
             return dict;

@@ -222,7 +222,7 @@ CREATE TABLE [dbo].[CUSTOMER](
     [WEBDESIGNORDER] [int] NOT NULL DEFAULT ((0)),
     [WEBTICKETORDER] [int] NOT NULL DEFAULT ((0)),
     [REJECTTICKETCNT] [int] NOT NULL DEFAULT ((0)),
-    [WEBSITE] [varchar](50) NOT NULL DEFAULT (''))
+    [WEBSITE] [varchar](50) NULL)
 CREATE TABLE [dbo].[SFORHEAD]([UID] [int] IDENTITY(1,1) NOT NULL, [REF] [varchar](20) NOT NULL, [SF_TYPE] [varchar](1) NOT NULL, [LEVELNUM] [int] NOT NULL DEFAULT ((1)), [NAME] [varchar](50) NOT NULL DEFAULT (''), [PASSWORD] [varchar](50) NOT NULL DEFAULT (''))
 CREATE TABLE [dbo].[WEBORDERSIGNATURE]([EXTORDERNUM] [varchar](20) NOT NULL, [ORD_DATE] [datetime] NOT NULL, [ACCOUNT] [varchar](20) NOT NULL, [MOD_BY] [varchar](20) NULL, [MOD_DATE] [datetime] NULL, [SIGNATURE] [image] NULL, [NAME] [varchar](100) NULL)
 -- Stock movements; the program adds TRGuid itself when IS_UpdateStock takes it.
