@@ -66,7 +66,8 @@ namespace TalveRa.JalbeTec
 
             foreach (string Parameter in args)
 			{
-				string[] Split = Parameter.Split (new char[1]{':'}, 2);
+				// An option given without ':' reads as an empty value.
+				string[] Split = (Parameter.Contains(":") ? Parameter : Parameter + ":").Split (new char[1]{':'}, 2);
 
 				switch (Split[0].ToUpper())
 				{
@@ -94,7 +95,7 @@ namespace TalveRa.JalbeTec
 						break;
 
 					case "/A":
-						PSGlobals.InitAppSettings (Split [1].Trim());
+						if (Split [1].Trim() != "") PSGlobals.InitAppSettings (Split [1].Trim());
 						break;
 
                     case "/NP":
@@ -361,7 +362,12 @@ namespace TalveRa.JalbeTec
                 }
 
                 Logger.Warn(CMPublishWeb.ConsistancyError);
-                RunWebServiceSetup();
+                if (RunWebServiceSetup() != DialogResult.OK)
+                {
+                    Splash.CloseForm();
+                    Application.Exit();
+                    return;
+                }
             }
 
             PSGlobals.DatabaseGUID = UtilityFunctions.ReadSettings(PSGlobals.DSN, "GUID");
@@ -625,7 +631,10 @@ namespace TalveRa.JalbeTec
             {
                 Application.Run(new frmMain());
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Logger.Fatal(ex, "Main form");
+            }
         }
 
         private static void addSMTPLogging(NLog.Config.LoggingConfiguration config)
@@ -652,13 +661,13 @@ namespace TalveRa.JalbeTec
             if (SMTPSettings != null && SMTPSettings.Attributes != null )
             {
                 SMTPServer = SMTPSettings.Attributes["Server"]?.Value ?? "";
-                SMTPPort = int.Parse(SMTPSettings.Attributes["Port"]?.Value ?? "25");
+                int.TryParse(SMTPSettings.Attributes["Port"]?.Value ?? "25", out SMTPPort);
                 if (SMTPPort == 0) SMTPPort = 25;
                 SMTPUser = SMTPSettings.Attributes["User"]?.Value ?? "";
                  SMTPPass = SMTPSettings.Attributes["EncPassword"] != null ? Crypto.StringDecrypt(Convert.ToString(SMTPSettings.Attributes["EncPassword"]?.Value ?? "")) : (SMTPSettings.Attributes["Password"]?.Value ?? "");
                 SMTPFrom = SMTPSettings.Attributes["From"]?.Value ?? "";
                 SMTPTo = SMTPSettings.Attributes["To"]?.Value ?? "";
-                SMTPSubject = SMTPSettings.Attributes["Subject"]?.Value + " " + SystemCompanyName;
+                SMTPSubject = string.IsNullOrEmpty(SMTPSettings.Attributes["Subject"]?.Value) ? null : SMTPSettings.Attributes["Subject"].Value + " " + SystemCompanyName;
                 SMTPSecure = SMTPSettings.Attributes["Secure"]?.Value=="Y";
             }
 
@@ -751,14 +760,15 @@ namespace TalveRa.JalbeTec
 			frm.Dispose ();
 		}
 
-		private static void RunWebServiceSetup ()
+		private static DialogResult RunWebServiceSetup ()
         {
 			dlgWebService frm = new dlgWebService ( PSGlobals.CompanyLetter);
 			frm.StartPosition = FormStartPosition.CenterScreen;
 			Splash.HideForm();
-			frm.ShowDialog ();
+			DialogResult result = frm.ShowDialog ();
 			Splash.UnHideForm();
 			frm.Dispose ();
+			return result;
 		}
 
 		private static void AddMessage (string message)

@@ -170,7 +170,7 @@ namespace TalveRa.JalbeTec
             }
             catch (Exception ex)
             {
-                MessageBox.Show(CMPublishWeb.dlgSetupOptions_SaveEMailSettings_Save_Link_Options, string.Format(CMPublishWeb.dlgSetupOptions_SaveEMailSettings_Unable_to_update_SMTP_settings__0_, ex));
+                MessageBox.Show(string.Format(CMPublishWeb.dlgSetupOptions_SaveEMailSettings_Unable_to_update_SMTP_settings__0_, ex), CMPublishWeb.dlgSetupOptions_SaveEMailSettings_Save_Link_Options);
             }
         }
 
@@ -187,7 +187,7 @@ namespace TalveRa.JalbeTec
             }
             catch (Exception ex)
             {
-                MessageBox.Show(CMPublishWeb.dlgSetupOptions_SaveEMailSettings_Save_Link_Options, string.Format(CMPublishWeb.dlgSetupOptions_SaveCompanyName_Unable_to_update_company_name__0_, ex));
+                MessageBox.Show(string.Format(CMPublishWeb.dlgSetupOptions_SaveCompanyName_Unable_to_update_company_name__0_, ex), CMPublishWeb.dlgSetupOptions_SaveEMailSettings_Save_Link_Options);
             }
         }
 
@@ -208,7 +208,7 @@ namespace TalveRa.JalbeTec
             }
             catch (Exception ex)
             {
-                MessageBox.Show(CMPublishWeb.dlgSetupOptions_SaveEMailSettings_Save_Link_Options, string.Format(CMPublishWeb.dlgSetupOptions_butUpdate_Click_Failed__0_, ex));
+                MessageBox.Show(string.Format(CMPublishWeb.dlgSetupOptions_butUpdate_Click_Failed__0_, ex), CMPublishWeb.dlgSetupOptions_SaveEMailSettings_Save_Link_Options);
             }
 
             // The dialog closes with OK even when a save failed. The e-mail and company-name saves

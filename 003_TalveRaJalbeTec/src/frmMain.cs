@@ -126,6 +126,7 @@ namespace TalveRa.JalbeTec
                 // WaitForExit has no timeout, so the calling thread waits for as long as the
                 // external program runs.
                 process.WaitForExit();
+                process.Dispose();
             }
             catch (System.Exception ex)
             {

@@ -306,9 +306,15 @@ namespace TalveRa.JalbeTec.Classes
             }
             AnswerImagePath = xmlConn.Attributes?["Folder_Path"]?.Value ?? "";
 
-            // An empty folder path returns early and leaves the four ByX flags as they were.
+            // An empty folder path returns early and resets the four ByX flags.
             if (String.IsNullOrEmpty(AnswerImagePath))
+            {
+                AnswerImagePathByRep = false;
+                AnswerImagePathByAccount = false;
+                AnswerImagePathByQN = false;
+                AnswerImagePathByQID = false;
                 return;
+            }
 
             if (AnswerImagePath.Substring(AnswerImagePath.Length - 1, 1) == "\\")
                 AnswerImagePath = AnswerImagePath.Substring(0, AnswerImagePath.Length - 1);
@@ -654,9 +660,9 @@ namespace TalveRa.JalbeTec.Classes
         {
             try
             {
-                    // The provider name is looked up as a ProgID key under HKEY_CLASSES_ROOT. The
-                    // registry view follows the operating system's bitness, not the process's.
-                    using (RegistryKey localMachine = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32)) { 
+                    // The provider name is looked up as a ProgID key under HKEY_CLASSES_ROOT, in
+                    // the registry view of this process's bitness, the providers it can load.
+                    using (RegistryKey localMachine = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, Environment.Is64BitProcess ? RegistryView.Registry64 : RegistryView.Registry32)) { 
                     using (RegistryKey key = localMachine.OpenSubKey($@"{providername.ToUpper()}")) { 
                     return key != null;
                     }
@@ -679,29 +685,26 @@ namespace TalveRa.JalbeTec.Classes
                 using (RegistryKey parentKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
                 {
                     using (RegistryKey key = parentKey.OpenSubKey($@"SOFTWARE\Exponential")) { 
-                        if (key == null)
-                            return;
-
-                        foreach (string valueName in key.GetValueNames())
-                        {
-                            if (valueName == "Providers" && key.GetValueKind("Providers") == RegistryValueKind.MultiString)
+                        if (key != null)
+                            foreach (string valueName in key.GetValueNames())
                             {
-                                providers = (string[])key.GetValue("Providers");
-                            }
+                                if (valueName == "Providers" && key.GetValueKind("Providers") == RegistryValueKind.MultiString)
+                                {
+                                    providers = (string[])key.GetValue("Providers");
+                                }
 
-                            if (valueName == "Default Provider" && key.GetValueKind("Default Provider") == RegistryValueKind.String)
-                            {
-                                defprovider = (string)key.GetValue("Default Provider");
+                                if (valueName == "Default Provider" && key.GetValueKind("Default Provider") == RegistryValueKind.String)
+                                {
+                                    defprovider = (string)key.GetValue("Default Provider");
+                                }
                             }
-                        }
                     }
                 }
 
                 using (RegistryKey parentKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
                 {
                     using (RegistryKey key = parentKey.OpenSubKey($@"SOFTWARE\Exponential")) { 
-                        // This early return leaves the method after the machine-wide values have
-                        // already been applied, so a missing user key still keeps them.
+                        // A missing user key keeps the machine-wide values already applied.
                         if (key == null)
                             return;
 

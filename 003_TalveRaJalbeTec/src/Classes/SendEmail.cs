@@ -90,9 +90,8 @@ public class SendEmail
         else if (SMTPParams.Attributes != null)
         {
             SMTPServer = SMTPParams.Attributes["Server"]?.Value ?? "";
-            // A missing Port becomes 25, and so does 0. A non-numeric value throws out of the
-            // constructor.
-            SMTPPort = int.Parse(SMTPParams.Attributes["Port"]?.Value ?? "25");
+            // A missing Port becomes 25, and so does 0 or a value that is not a number.
+            int.TryParse(SMTPParams.Attributes["Port"]?.Value ?? "25", out SMTPPort);
             if (SMTPPort == 0)
             {
                 SMTPPort = 25;
@@ -110,9 +109,8 @@ public class SendEmail
             }
             SMTPFrom = SMTPParams.Attributes["From"]?.Value ?? "";
             SMTPTo = SMTPParams.Attributes["To"]?.Value ?? "";
-            // A missing Subject attribute still yields " " plus the company name, which is not
-            // empty, so the default subject below is not applied in that case.
-            SMTPSubject = SMTPParams.Attributes["Subject"]?.Value + " " + CompanyName;
+            // A missing or empty Subject leaves the default subject below to be applied.
+            SMTPSubject = string.IsNullOrEmpty(SMTPParams.Attributes["Subject"]?.Value) ? "" : SMTPParams.Attributes["Subject"].Value + " " + CompanyName;
             SMTPSecure = SMTPParams.Attributes["Secure"]?.Value == "Y";
         }
         // With no server configured, all connection settings are replaced by built-in ones. A
@@ -172,7 +170,7 @@ public class SendEmail
         try
         {
             // Create simple message
-            var m = new System.Net.Mail.MailMessage {
+            using var m = new System.Net.Mail.MailMessage {
                 From = new System.Net.Mail.MailAddress(SMTPFrom),
                 Subject = SMTPSubject,
                 IsBodyHtml = false,
@@ -188,7 +186,7 @@ public class SendEmail
             }
 
             // Send Message
-            var sc = new System.Net.Mail.SmtpClient(SMTPServer, SMTPPort) {
+            using var sc = new System.Net.Mail.SmtpClient(SMTPServer, SMTPPort) {
                 EnableSsl = SMTPSecure,                                                     // Enable SSL
                 UseDefaultCredentials = false,                                              // Do not use the Default Credentials
                 DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.Network

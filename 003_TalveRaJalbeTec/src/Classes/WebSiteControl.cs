@@ -281,7 +281,7 @@ namespace TalveRa.JalbeTec.Classes
                         // The trimmed address is only used for the log line; ws_DataUpLoad.Url and
                         // strWebService keep the full .asmx address.
                         posok = newurl.IndexOf("/SecDataLoad.asmx", StringComparison.InvariantCulture);
-                        newurl = newurl.Substring(0, posok);
+                        if (posok >= 0) newurl = newurl.Substring(0, posok);
                         Logger.Info("WebGetSettings SiteRedirectedTo " + newurl);
                         // Setting blna repeats the call against the new address, so a chain of
                         // redirects is followed until one answers or fails with another error.
@@ -693,12 +693,12 @@ namespace TalveRa.JalbeTec.Classes
             }
             finally
             {
-                // On any failed or refused start the upload-running mark is cleared, even when the
-                // refusal was because another session holds it.
+                // On any failed or refused start the upload and download marks that this process
+                // holds are cleared.
                 if (!blOkay)
                 {
                     UtilityFunctions.ClearUploadRunning(PSGlobals.DSN); // upload
-                    UtilityFunctions.ClearUploadRunning(PSGlobals.DSN);
+                    UtilityFunctions.ClearDownload(PSGlobals.DSN); // download
                 }
             }
         }

@@ -1228,10 +1228,9 @@ namespace TalveRa.JalbeTec.Classes
             // rename the processed file
             try
             {
-                // The name is rebuilt with the same ".txt" extension, so the move targets its own
-                // path and the file is not kept as a timestamped copy like the other loaders do.
+                // Kept as a timestamped copy, like the other loaders do.
                 string strPath = strFileName.Substring(0, strFileName.Length - 4);
-                strPath = strPath + ".txt";
+                strPath = $"{strPath}-{DateTime.Now:yyyyMMdd-HHmmss}.txt";
                 File.Move(strFileName, strPath);
             }
             catch (Exception ex)
