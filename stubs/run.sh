@@ -28,5 +28,5 @@ done
 
 settings="/A:$work/settings"
 for a in "$@"; do case "${a^^}" in /A:*) settings="";; esac; done
-cd "$top/003_TalveRaJalbeTec/bin/Debug"
+cd "$top/TalveRa.JalbeTec/bin/Debug"
 MONO_IOMAP=all xvfb-run -a -s "-screen 0 1024x768x24" mono TalveRa.JalbeTec.exe $settings "$@"
