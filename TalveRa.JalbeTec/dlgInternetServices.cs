@@ -175,11 +175,11 @@ namespace TalveRa.JalbeTec
             strCompanyLetter = strLet;
             PSGlobals.LoadDsn(strLet);
             PSGlobals.LoadInternetServicesPath(strLet);
-            var ss = PSGlobals.InternetServices;
+            var folder = PSGlobals.InternetServices;
             // The displayed path is the stored value minus its last 8 characters: a 20-character
             // value shows its first 12. An empty value shows as empty. A non-empty value shorter
             // than 8 characters makes Substring throw.
-            txtISPath.Text = ss != "" ? ss.Substring(0, ss.Length - 8) : PSGlobals.InternetServices;
+            txtISPath.Text = folder != "" ? folder.Substring(0, folder.Length - 8) : PSGlobals.InternetServices;
         }
 
         private void dlgInternetServices_Load(object sender, EventArgs e)

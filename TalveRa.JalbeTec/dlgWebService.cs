@@ -94,9 +94,9 @@ namespace TalveRa.JalbeTec
                 // current pair, a new database GUID is issued so the website sees this as a
                 // different database. The comparison ignores case, so "a-Main" matches "A-MAIN"
                 // and keeps the old GUID.
-                var re = UtilityFunctions.ReadSettings(PSGlobals.DSN, "WSN7");
-                var newre = (PSGlobals.CompanyLetter + "-" + PSGlobals.Database);
-                if (String.Compare(re, newre, StringComparison.InvariantCultureIgnoreCase) != 0)
+                var savedPair = UtilityFunctions.ReadSettings(PSGlobals.DSN, "WSN7");
+                var currentPair = PSGlobals.CompanyLetter + "-" + PSGlobals.Database;
+                if (String.Compare(savedPair, currentPair, StringComparison.InvariantCultureIgnoreCase) != 0)
                 {
                     // The GUID goes to the system DSN loaded by LoadSystemDsn, but WSN7 goes to
                     // the company DSN. Both writes must happen together or the next save compares

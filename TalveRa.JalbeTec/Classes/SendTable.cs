@@ -79,7 +79,7 @@ public class SendTable
     private bool UploadFile(string filename)
     {
         // Passed as false with the first segment and true with every later one.
-        bool first = false;
+        bool append = false;
         try
         {
             FileInfo fil;
@@ -97,7 +97,7 @@ public class SendTable
                 fil = new FileInfo(filename);
             }
 
-            var name1 = Path.GetFileName(filename);
+            var uploadName = Path.GetFileName(filename);
             long lngDataLen = fil.Length;
 
             string strRetVal;
@@ -122,7 +122,7 @@ public class SendTable
                         lngChunkSize = BLOCKSIZE;
                     }
 
-                    byte[] Array1 = reader.ReadBytes((int)lngChunkSize);
+                    byte[] chunk = reader.ReadBytes((int)lngChunkSize);
                     lngFilePos += lngChunkSize;
                     Logger.Info($"Upload File - Sending {segment} {filename}");
 
@@ -136,7 +136,7 @@ public class SendTable
                             // -1 means no timeout for the call. The 300000 ms value is restored
                             // only after a successful call; after an exception it stays -1.
                             ws_DataUpLoad.Timeout = -1;
-                            strRetVal = NormalisedCallsEnabled ? ws_DataUpLoad.DataCallString(WebSiteKey, "UPLOADFILE", Array1, name1, first, null) : ws_DataUpLoad.UploadFile(WebSiteKey, Array1, name1, first);
+                            strRetVal = NormalisedCallsEnabled ? ws_DataUpLoad.DataCallString(WebSiteKey, "UPLOADFILE", chunk, uploadName, append, null) : ws_DataUpLoad.UploadFile(WebSiteKey, chunk, uploadName, append);
                             ws_DataUpLoad.Timeout = 300000;
                             break;
                         }
@@ -153,7 +153,7 @@ public class SendTable
                         break;
                     }
 
-                    first = true;
+                    append = true;
                     segment += 1;
                 }
             }
@@ -188,8 +188,8 @@ public class SendTable
     {
         // Declared outside the try so the catch can log the column index and the last value
         // handled.
-        string str1 = "";
-        int num2 = 0;
+        string text = "";
+        int rowCount = 0;
         int i = 0;
         try
         {
@@ -205,16 +205,16 @@ public class SendTable
                     }
 
                     TabHeader += SQLDataRead.GetName(i);
-                    str1 = SQLDataRead.GetDataTypeName(i);
+                    text = SQLDataRead.GetDataTypeName(i);
                     // datetime2 is reported as datetime in the header; its values are formatted
                     // the same way below.
-                    if (str1 == "datetime2")
+                    if (text == "datetime2")
                     {
-                        str1 = "datetime";
+                        text = "datetime";
                     }
 
                     // Each header cell is "name|type", for example "Id|int\tName|nvarchar".
-                    TabHeader = TabHeader + "|" + str1;
+                    TabHeader = TabHeader + "|" + text;
                 }
                 SWData.WriteLine(TabHeader);                        // Write header
 
@@ -231,7 +231,7 @@ public class SendTable
                             {
                                 TabHeader += "\t";
                             }
-                            str1 = SQLDataRead.GetDataTypeName(i);
+                            text = SQLDataRead.GetDataTypeName(i);
 
                             switch (SQLDataRead.GetDataTypeName(i))
                             {
@@ -347,23 +347,23 @@ public class SendTable
                                     }
                                     break;
                                 default:
-                                    str1 = SQLDataRead.IsDBNull(i) ? "" : SQLDataRead[i].ToString();
+                                    text = SQLDataRead.IsDBNull(i) ? "" : SQLDataRead[i].ToString();
                                     // Only a column named "password" (any case) is encrypted, and
                                     // only when blnPasswordEncryt is set.
                                     if (SQLDataRead.GetName(i).ToLower() == "password" && blnPasswordEncryt)
                                     {
-                                        str1 = str1.StringEncrypt();
+                                        text = text.StringEncrypt();
                                     }
 
                                     // "/" must be escaped first; otherwise the escapes added for
                                     // tab and line breaks would be escaped again. For example,
                                     // "a/b<tab>c" becomes "a///b//tc".
-                                    TabHeader += str1.Replace("/", "///").Replace("\t", "//t").Replace("\r", "//r").Replace("\n", "//n");
+                                    TabHeader += text.Replace("/", "///").Replace("\t", "//t").Replace("\r", "//r").Replace("\n", "//n");
                                     break;
                             }
                         }
                         SWData.WriteLine(TabHeader);
-                        num2++;
+                        rowCount++;
                     }
                 }
                 else
@@ -371,20 +371,20 @@ public class SendTable
                     Logger.Info("Upload File - No Rows found " + FileName);
                 }
 
-                Logger.Info($"Upload File - Close Files ({num2} rows) {FileName}");
+                Logger.Info($"Upload File - Close Files ({rowCount} rows) {FileName}");
 
             }
             return true;
         }
         catch (Exception ex)
         {
-            Logger.Error($"WriteFile i={i} temp={str1} error={ex}");
+            Logger.Error($"WriteFile i={i} temp={text} error={ex}");
             return false;
         }
     }
     private bool SendandProcess(string strFileName)
     {
-        bool flag2 = false;
+        bool uploaded = false;
         try
         {
             Logger.Info("Upload File - Starting Upload" + FileName);
@@ -416,7 +416,7 @@ public class SendTable
                         statuslog(NativeName + " Failed");
                     }
                 }
-                flag2 = true;
+                uploaded = true;
                 Logger.Info("Upload File - Completed Upload " + FileName);
             }
             else
@@ -430,7 +430,7 @@ public class SendTable
                 File.Delete(strFileName);
             }
             catch (Exception) { }
-            return flag2;
+            return uploaded;
         }
         catch (Exception ex)
         {
@@ -468,7 +468,7 @@ public class SendTable
         try
         {
             string TempFile;
-            bool temp;
+            bool result;
             using (var conn = new SqlConnection(DSN))
             {
                 Logger.Info("Upload File - Starting " + FileName);
@@ -504,23 +504,23 @@ public class SendTable
                     // returns true without uploading.
                     if (sqlDataRead.HasRows)
                     {
-                        temp = WriteFile(TempFile, sqlDataRead);
+                        result = WriteFile(TempFile, sqlDataRead);
                         ReturnVal = true;
                     }
                     else
                     {
-                        temp = true;
+                        result = true;
                     }
                 }
                 SetReadCommited(conn);
             }
             // Non-short-circuit "&" on two booleans; an upload needs both a written file and rows.
-            if (temp & ReturnVal)
+            if (result & ReturnVal)
             {
-                temp = SendandProcess(TempFile);
+                result = SendandProcess(TempFile);
             }
 
-            return temp;
+            return result;
         }
         catch (Exception ex)
         {
@@ -537,7 +537,7 @@ public class SendTable
         try
         {
             string TempFile;
-            bool temp;
+            bool result;
             using (var conn = new SqlConnection(DSN))
             {
                 Logger.Info("Upload File - Starting" + FileName);
@@ -567,16 +567,16 @@ public class SendTable
                     using var sqlDataRead = Command.ExecuteReader();
                     // The file is written even when there are no rows, so a header-only file is
                     // uploaded.
-                    temp = WriteFile(TempFile, sqlDataRead);
+                    result = WriteFile(TempFile, sqlDataRead);
                 }
             }
 
-            if (temp)
+            if (result)
             {
-                temp = SendandProcess(TempFile);
+                result = SendandProcess(TempFile);
             }
 
-            return temp;
+            return result;
         }
         catch (Exception ex)
         {

@@ -1169,13 +1169,13 @@ namespace TalveRa.JalbeTec.Classes
                             var currentRow = currentLine.Split('|');
 
                             string strRef = currentRow[1].Trim();
-                            string strInvoceNo = currentRow[2].Trim();
+                            string strInvoiceNo = currentRow[2].Trim();
                             string strAccount = currentRow[3].Trim();
                             string strSeason = currentRow[4].Trim();
                             string strDesign = currentRow[5].Trim();
                             string strSalesDate = currentRow[6].Trim();
                             string strQuantitySold = currentRow[7].Trim();
-                            string strWolsesale = currentRow[8].Trim();
+                            string strWholesale = currentRow[8].Trim();
                             string strRetail = currentRow[9].Trim();
                             // This reads the same column (7) as QuantitySold, so FranQuantitySold
                             // always equals it. An unparsable quantity defaults to 1, not 0.
@@ -1195,7 +1195,7 @@ namespace TalveRa.JalbeTec.Classes
 
                             
                             decimal Wholesale;
-                            if (!decimal.TryParse(strWolsesale, NumberStyles.Number, CultureInfo.InvariantCulture, out Wholesale))
+                            if (!decimal.TryParse(strWholesale, NumberStyles.Number, CultureInfo.InvariantCulture, out Wholesale))
                             {
                                 Wholesale = 0;
                             }
@@ -1207,7 +1207,7 @@ namespace TalveRa.JalbeTec.Classes
                             }
 
                             if (!InsertShopSales(SQLConnection, strRef, strAccount, strSeason, strDesign,
-                                strSalesDate, intQuantitySold, strInvoceNo, Wholesale, Retail, intFranQuantitySold))
+                                strSalesDate, intQuantitySold, strInvoiceNo, Wholesale, Retail, intFranQuantitySold))
                             {
                                     // The first failed insert stops the loop, and the remaining
                                     // rows are left unloaded.
