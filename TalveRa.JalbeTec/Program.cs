@@ -57,7 +57,7 @@ namespace TalveRa.JalbeTec
             bool blTrace = false;
             bool blNoSecurityDefault = false;
 
-            JalbeTecUpdateDetails ViewDetails = null;
+            JalbeTecUpdateDetails UpdateDetails = null;
 
             Thread.CurrentThread.CurrentUICulture = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-GB");
@@ -408,42 +408,41 @@ namespace TalveRa.JalbeTec
                 RunWebServiceSetup ();
             }
 
-            string TheThisVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
             Logger.Trace ("Loading last version");
             string LastVersion = UtilityFunctions.LoadLastVersion(PSGlobals.DSN);
             Logger.Trace("Last version " + LastVersion);
             if (LastVersion != "")
             {
-                int cv = CompareVersions (LastVersion, TheThisVersion);
+                int cv = CompareVersions (LastVersion, TheVersion);
                 if (cv == 1)
                 {
                     Logger.Trace("Saving last version");
-                    UtilityFunctions.SaveLastVersion(PSGlobals.DSN, TheThisVersion);
+                    UtilityFunctions.SaveLastVersion(PSGlobals.DSN, TheVersion);
                 }
 
                 if (cv >= 0 )
                 {
-                    ViewDetails = JalbeTec.GetLatestJalbeTecURL();
-                    if (ViewDetails != null) cv = CompareVersions(ViewDetails.ProductVersion, TheThisVersion);
+                    UpdateDetails = JalbeTec.GetLatestJalbeTecURL();
+                    if (UpdateDetails != null) cv = CompareVersions(UpdateDetails.ProductVersion, TheVersion);
                     if (cv == -1)
                     {
-                        Logger.Trace("New Version Available " + ViewDetails.ProductVersion);
-                        LastVersion = ViewDetails.ProductVersion;
+                        Logger.Trace("New Version Available " + UpdateDetails.ProductVersion);
+                        LastVersion = UpdateDetails.ProductVersion;
                     }
                 }
 
-                if (cv < 0 && !blNoCheck && !blAuto && (ViewDetails ??= JalbeTec.GetLatestJalbeTecURL()) != null)
+                if (cv < 0 && !blNoCheck && !blAuto && (UpdateDetails ??= JalbeTec.GetLatestJalbeTecURL()) != null)
                 {
                     bool bexit = true;
                     Splash.StatusUpdate(string.Format(CMPublishWeb.Program_Main_Program_Version_Error___Please_Upgrade_to__0_, LastVersion));
-                    Logger.Info(CMPublishWeb.JalbeTecOutofDate + " " + ViewDetails.ProductVersion + " " + ViewDetails.URL);
+                    Logger.Info(CMPublishWeb.JalbeTecOutofDate + " " + UpdateDetails.ProductVersion + " " + UpdateDetails.URL);
                     if (!blPopUp)
                     {
-                        DialogResult ModelDialogResult = MessageBox.Show(string.Format(CMPublishWeb.Program_Main_Program_Version_Error___Please_Upgrade_to__0_, ViewDetails.ProductVersion), "CM Web Link Upgrade", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button3);
+                        DialogResult ModelDialogResult = MessageBox.Show(string.Format(CMPublishWeb.Program_Main_Program_Version_Error___Please_Upgrade_to__0_, UpdateDetails.ProductVersion), "CM Web Link Upgrade", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button3);
                         if (ModelDialogResult == DialogResult.Yes)
                         {
-                            string strFileName = string.IsNullOrEmpty(ViewDetails.ServerFileName) ? ("JalbeTecSetup" + ViewDetails.ProductVersion + ".exe") : ViewDetails.ServerFileName;
-                            string strURL = ViewDetails.URL;
+                            string strFileName = string.IsNullOrEmpty(UpdateDetails.ServerFileName) ? ("JalbeTecSetup" + UpdateDetails.ProductVersion + ".exe") : UpdateDetails.ServerFileName;
+                            string strURL = UpdateDetails.URL;
                             try
                             {
                                 string dpath = Path.Combine(PSGlobals.InternetServices, Path.GetFileName(strFileName));
@@ -664,7 +663,7 @@ namespace TalveRa.JalbeTec
                 int.TryParse(SMTPSettings.Attributes["Port"]?.Value ?? "25", out SMTPPort);
                 if (SMTPPort == 0) SMTPPort = 25;
                 SMTPUser = SMTPSettings.Attributes["User"]?.Value ?? "";
-                 SMTPPass = SMTPSettings.Attributes["EncPassword"] != null ? Crypto.StringDecrypt(Convert.ToString(SMTPSettings.Attributes["EncPassword"]?.Value ?? "")) : (SMTPSettings.Attributes["Password"]?.Value ?? "");
+                 SMTPPass = SMTPSettings.Attributes["EncPassword"] != null ? Crypto.StringDecrypt(SMTPSettings.Attributes["EncPassword"]?.Value ?? "") : (SMTPSettings.Attributes["Password"]?.Value ?? "");
                 SMTPFrom = SMTPSettings.Attributes["From"]?.Value ?? "";
                 SMTPTo = SMTPSettings.Attributes["To"]?.Value ?? "";
                 SMTPSubject = string.IsNullOrEmpty(SMTPSettings.Attributes["Subject"]?.Value) ? null : SMTPSettings.Attributes["Subject"].Value + " " + SystemCompanyName;

@@ -89,7 +89,7 @@ namespace TalveRa.JalbeTec
                 // Without an EncPassword attribute the password is read in clear from Password;
                 // once saved, only the encrypted EncPassword remains.
                 if (node.Attributes?["EncPassword"] == null) EMailPassword.Text = node.Attributes?["Password"]?.Value ?? "";
-                else EMailPassword.Text = Crypto.StringDecrypt(Convert.ToString(node.Attributes?["EncPassword"]?.Value ?? ""));
+                else EMailPassword.Text = Crypto.StringDecrypt(node.Attributes?["EncPassword"]?.Value ?? "");
                 EMailFrom.Text = node.Attributes?["From"]?.Value ?? "";
                 EMailTo.Text = node.Attributes?["To"]?.Value ?? "";
                 EMailSubject.Text = node.Attributes?["Subject"]?.Value ?? "";

@@ -179,7 +179,7 @@ namespace TalveRa.JalbeTec.Classes
         /// <summary>
         /// Load the stage database connection for company
         /// </summary>
-        /// <param name="companytetter">company</param>
+        /// <param name="companyletter">company</param>
         /// <param name="dsn">Datasource</param>
         /// <param name="server">Server</param>
         /// <param name="failover">FailOver Server</param>
@@ -189,9 +189,9 @@ namespace TalveRa.JalbeTec.Classes
         /// <param name="trusted">Trusted Security Connection</param>
         /// <param name="provider">Provider Name</param>
         /// <param name="autoTranslate">Auto Transslate on\off</param>
-        public static void LoadStageDsn(string companytetter, out string dsn, out string server, out string failover, out string database, out string uid, out string pwd, out bool trusted, out string provider, out string autoTranslate)
+        public static void LoadStageDsn(string companyletter, out string dsn, out string server, out string failover, out string database, out string uid, out string pwd, out bool trusted, out string provider, out string autoTranslate)
         {
-            LoadDsn(companytetter, "SQL Stage Database", "SQL Server SQL Database for Company", out dsn, out server, out failover, out database, out uid, out pwd, out trusted, out provider, out autoTranslate);
+            LoadDsn(companyletter, "SQL Stage Database", "SQL Server SQL Database for Company", out dsn, out server, out failover, out database, out uid, out pwd, out trusted, out provider, out autoTranslate);
         }
 
         /// <summary>
@@ -589,7 +589,7 @@ namespace TalveRa.JalbeTec.Classes
                     failOver = attributes["Failover_Partner"]?.Value ?? "";
                     database = attributes["Database"]?.Value ?? "";
                     uid = attributes["UserID"]?.Value ?? "";
-                    pwd = Crypto.StringDecrypt(Convert.ToString(attributes["Password"]?.Value ?? ""));
+                    pwd = Crypto.StringDecrypt(attributes["Password"]?.Value ?? "");
                     trusted = attributes["Integrated_Security"]?.Value == "SSPI";
                     provider = attributes["Provider"]?.Value ?? "";
                     autoTranslate = attributes["Auto_Translate"]?.Value ?? "";
@@ -662,8 +662,8 @@ namespace TalveRa.JalbeTec.Classes
             {
                     // The provider name is looked up as a ProgID key under HKEY_CLASSES_ROOT, in
                     // the registry view of this process's bitness, the providers it can load.
-                    using (RegistryKey localMachine = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, Environment.Is64BitProcess ? RegistryView.Registry64 : RegistryView.Registry32)) { 
-                    using (RegistryKey key = localMachine.OpenSubKey($@"{providername.ToUpper()}")) { 
+                    using (RegistryKey classesRoot = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, Environment.Is64BitProcess ? RegistryView.Registry64 : RegistryView.Registry32)) { 
+                    using (RegistryKey key = classesRoot.OpenSubKey(providername.ToUpper())) { 
                     return key != null;
                     }
                     }
@@ -684,7 +684,7 @@ namespace TalveRa.JalbeTec.Classes
                 // machine-wide ones.
                 using (RegistryKey parentKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
                 {
-                    using (RegistryKey key = parentKey.OpenSubKey($@"SOFTWARE\Exponential")) { 
+                    using (RegistryKey key = parentKey.OpenSubKey(@"SOFTWARE\Exponential")) { 
                         if (key != null)
                             foreach (string valueName in key.GetValueNames())
                             {
@@ -703,7 +703,7 @@ namespace TalveRa.JalbeTec.Classes
 
                 using (RegistryKey parentKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
                 {
-                    using (RegistryKey key = parentKey.OpenSubKey($@"SOFTWARE\Exponential")) { 
+                    using (RegistryKey key = parentKey.OpenSubKey(@"SOFTWARE\Exponential")) { 
                         // A missing user key keeps the machine-wide values already applied.
                         if (key == null)
                             return;

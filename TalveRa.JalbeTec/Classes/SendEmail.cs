@@ -101,7 +101,7 @@ public class SendEmail
             // When both attributes are present, EncPassword takes precedence over Password.
             if (SMTPParams.Attributes["EncPassword"] != null)
             {
-                SMTPPassword = Convert.ToString(SMTPParams.Attributes["EncPassword"]?.Value ?? "").StringDecrypt();
+                SMTPPassword = (SMTPParams.Attributes["EncPassword"]?.Value ?? "").StringDecrypt();
             }
             else
             {
