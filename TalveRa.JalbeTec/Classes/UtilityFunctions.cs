@@ -24,7 +24,7 @@ namespace TalveRa.JalbeTec.Classes
         private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
 
         private static bool MarkUploadRunningSet = false;
-        private static bool MarkDRunningSet = false;
+        private static bool MarkDownloadingSet = false;
 
         public static bool SystemCompany = false;
         public static string CompanyLetter;
@@ -813,7 +813,7 @@ namespace TalveRa.JalbeTec.Classes
             {
                 // The pre-check is skipped once this process has set or cleared the lock itself,
                 // because then 8011 and 8013 reflect its own state.
-                if (MarkDRunningSet == false)
+                if (MarkDownloadingSet == false)
                 {
                     var val = ReadSettings(DSN, "8013");
                     var val2 = ReadSettings(DSN, "8011");
@@ -832,7 +832,7 @@ namespace TalveRa.JalbeTec.Classes
                                 return true;
                             }
                         }
-                        MarkDRunningSet = true;
+                        MarkDownloadingSet = true;
                         ClearDownload(DSN);
                     }
                 }
@@ -874,7 +874,7 @@ namespace TalveRa.JalbeTec.Classes
                     // reports that no other download is running.
                     if (currentexe.StartsWith(sessionguid.ToString()))
                     {
-                        MarkDRunningSet = true;
+                        MarkDownloadingSet = true;
                         MarkDownloading(DSN);
                         return false; //no other process so this is the one
                     }
@@ -893,7 +893,7 @@ namespace TalveRa.JalbeTec.Classes
                             }
                             else
                             {
-                                MarkDRunningSet = true;
+                                MarkDownloadingSet = true;
                                 ClearDownload(DSN);
                                 retryCount--;
                                 continue;
@@ -915,7 +915,7 @@ namespace TalveRa.JalbeTec.Classes
                             }
                         }
 
-                        MarkDRunningSet = true;
+                        MarkDownloadingSet = true;
                         ClearDownload(DSN);
                     }
                     else
@@ -925,7 +925,7 @@ namespace TalveRa.JalbeTec.Classes
                         // again.
                         if (longRetryCount-- <= 0)
                         {
-                            MarkDRunningSet = true;
+                            MarkDownloadingSet = true;
                             ClearDownload(DSN);
                             longRetryCount = 2;
                             // continue skips the sleep and the retryCount decrement, so this
@@ -960,7 +960,7 @@ namespace TalveRa.JalbeTec.Classes
             try
             {
                 SaveSetting(DSN, "8011", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-                MarkDRunningSet = true;
+                MarkDownloadingSet = true;
             }
             catch (Exception e)
             {
@@ -973,17 +973,17 @@ namespace TalveRa.JalbeTec.Classes
         /// </summary>
         public static void ForceClearDownload(string DSN)
         {
-            MarkDRunningSet = true;
+            MarkDownloadingSet = true;
             ClearDownload(DSN);
         }
 
         /// <summary>
         /// Same guard as the upload clear: 8013 and 8011 are emptied only after this process set
-        /// MarkDRunningSet, and the flag is reset whether or not the update succeeds.
+        /// MarkDownloadingSet, and the flag is reset whether or not the update succeeds.
         /// </summary>
         public static void ClearDownload(string DSN)
         {
-            if (!MarkDRunningSet)
+            if (!MarkDownloadingSet)
             {
                 return;
             }
@@ -998,12 +998,12 @@ namespace TalveRa.JalbeTec.Classes
                         cmd.ExecuteNonQuery();
                     }
                 }
-                MarkDRunningSet = false;
+                MarkDownloadingSet = false;
             }
             catch (Exception e)
             {
                 Logger.Warn(e, "ClearDownload");
-                MarkDRunningSet = false;
+                MarkDownloadingSet = false;
             }
         }
 
@@ -1319,8 +1319,7 @@ namespace TalveRa.JalbeTec.Classes
         {
             try
             {
-                var byteArray = Convert.FromBase64String(base64EncodedData);
-                return byteArray;
+                return Convert.FromBase64String(base64EncodedData);
             }
             catch (Exception e)
             {
@@ -1488,12 +1487,12 @@ namespace TalveRa.JalbeTec.Classes
             try
             {
                 int NumberChars = EncodedString.Length / 2;
-                byte[] A256 = new byte[NumberChars];
+                byte[] bytes = new byte[NumberChars];
                 for (int i = 0; i < NumberChars; i++)
                 {
-                    A256[i] = Convert.ToByte(EncodedString.Substring(i * 2, 2), 16);
+                    bytes[i] = Convert.ToByte(EncodedString.Substring(i * 2, 2), 16);
                 }
-                return A256;
+                return bytes;
             }
             catch (Exception e)
             {

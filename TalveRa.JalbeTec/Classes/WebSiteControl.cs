@@ -252,10 +252,10 @@ namespace TalveRa.JalbeTec.Classes
         private string WebGetSettings(string webSiteKey, string strID)
         {
             string strVersion = "";
-            bool blna;
+            bool blnRedirected;
             do
             {
-                blna = false;
+                blnRedirected = false;
                 try
                 {
                     strVersion = NormalisedCallsEnabled ?
@@ -283,9 +283,9 @@ namespace TalveRa.JalbeTec.Classes
                         posok = newurl.IndexOf("/SecDataLoad.asmx", StringComparison.InvariantCulture);
                         if (posok >= 0) newurl = newurl.Substring(0, posok);
                         Logger.Info("WebGetSettings SiteRedirectedTo " + newurl);
-                        // Setting blna repeats the call against the new address, so a chain of
+                        // Setting blnRedirected repeats the call against the new address, so a chain of
                         // redirects is followed until one answers or fails with another error.
-                        blna = true;
+                        blnRedirected = true;
                     }
                     else
                     {
@@ -296,13 +296,13 @@ namespace TalveRa.JalbeTec.Classes
                     }
                 }
 
-                if (!blna)
+                if (!blnRedirected)
                 { 
                     // we have exited redirect loop
                     break;
                 }
             }
-            while (blna);
+            while (blnRedirected);
 
             if (strVersion == null)
             {
@@ -348,8 +348,8 @@ namespace TalveRa.JalbeTec.Classes
                     px = new WebProxy(strProxyAdd, proxyPort);
                     if (strProxyUser != "")
                     {
-                        var credptls = new NetworkCredential(strProxyUser, strProxyPass, strProxyDomain);
-                        px.Credentials = credptls;
+                        var credentials = new NetworkCredential(strProxyUser, strProxyPass, strProxyDomain);
+                        px.Credentials = credentials;
                     }
                 }
             }
@@ -610,8 +610,8 @@ namespace TalveRa.JalbeTec.Classes
                     var autoWebProxy = new WebProxy(strProxyAdd, int.Parse(strProxyPort));
                     if (strProxyUser != "")
                     {
-                        var credptls = new NetworkCredential(strProxyUser, strProxyPass, strProxyDomain);
-                        autoWebProxy.Credentials = credptls;
+                        var credentials = new NetworkCredential(strProxyUser, strProxyPass, strProxyDomain);
+                        autoWebProxy.Credentials = credentials;
                     }
                     ws_DataUpLoad.Proxy = autoWebProxy;
                 }
@@ -715,7 +715,6 @@ namespace TalveRa.JalbeTec.Classes
             informjobstart("STOCK");
             // CancelUpload is static, so cancelling or starting here affects every instance in the
             // process.
-            WebSiteUpload.CancelUpload = false;
             WebSiteUpload.CancelUpload = false;
             // JobComplete runs only if UploadData returns normally; an exception leaves dataTask
             // set and blocks further jobs on this instance.

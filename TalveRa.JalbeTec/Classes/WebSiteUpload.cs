@@ -364,7 +364,7 @@ namespace TalveRa.JalbeTec.Classes
                     DSN = strDSN,
                     blnPasswordEncryt = blnPasswordEncryt
                 };
-                st.updatestatus += new SendTable.StatusMessage(status);
+                st.updatestatus += status;
 
                 if (blnViewExists)
                 {
@@ -449,7 +449,7 @@ namespace TalveRa.JalbeTec.Classes
                     NormalisedCallsEnabled = NormalisedCallsEnabled,
                     DSN = strDSN
                 };
-                st.updatestatus += new SendTable.StatusMessage(status);
+                st.updatestatus += status;
 
                 if (st.SendFile())
                 {
@@ -1142,7 +1142,7 @@ namespace TalveRa.JalbeTec.Classes
         private SqlConnection OpenConnection()
         {
             SqlConnection cn = new SqlConnection(strDSN) { FireInfoMessageEventOnUserErrors = true };
-            cn.InfoMessage += new SqlInfoMessageEventHandler(cn_InfoMessage);
+            cn.InfoMessage += cn_InfoMessage;
             cn.Open();
             return cn;
         }
