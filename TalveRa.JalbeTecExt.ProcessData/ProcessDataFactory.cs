@@ -176,7 +176,7 @@ namespace TalveRa.JalbeTecExt.ProcessData
             {
                 // Covers a data line shorter than the header, where the mapped index is past the
                 // end of the line.
-                Logger.Warn(e, $@"GetBitItem {strItem} {strLine.Count} {dict.Count}");
+                Logger.Warn(e, $"GetBitItem {strItem} {strLine.Count} {dict.Count}");
                 return defaultvalue;
             }
         }
@@ -205,7 +205,7 @@ namespace TalveRa.JalbeTecExt.ProcessData
             }
             catch (Exception e)
             {
-                Logger.Warn(e, $@"GetSmallIntItem {strItem} {strLine.Count} {dict.Count}");
+                Logger.Warn(e, $"GetSmallIntItem {strItem} {strLine.Count} {dict.Count}");
                 return defaultvalue;
             }
         }
@@ -233,7 +233,7 @@ namespace TalveRa.JalbeTecExt.ProcessData
             }
             catch (Exception e)
             {
-                Logger.Warn(e, $@"GetSmallIntItem {strItem} {strLine.Count} {dict.Count}");
+                Logger.Warn(e, $"GetSmallIntItem {strItem} {strLine.Count} {dict.Count}");
                 return defaultvalue;
             }
         }
@@ -260,7 +260,7 @@ namespace TalveRa.JalbeTecExt.ProcessData
             }
             catch (Exception e)
             {
-                Logger.Warn(e, $@"GetStringItem {strItem} {strLine.Count} {dict.Count}");
+                Logger.Warn(e, $"GetStringItem {strItem} {strLine.Count} {dict.Count}");
                 return defaultvalue;
             }
         }
