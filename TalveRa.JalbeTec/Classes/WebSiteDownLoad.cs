@@ -2455,9 +2455,9 @@ namespace TalveRa.JalbeTec.Classes
             strLine = strLine.Replace("\"", "") + "|";
             var strCurrentRows = strLine.Split('|');
             var dict = new Dictionary<string, int>();
-            for (var ii = 0; ii <= strCurrentRows.Length - 1; ii++)
+            for (var i = 0; i <= strCurrentRows.Length - 1; i++)
             {
-                dict[strCurrentRows[ii].ToLower()] = ii;
+                dict[strCurrentRows[i].ToLower()] = i;
             }
 
             return dict;
@@ -2476,7 +2476,7 @@ namespace TalveRa.JalbeTec.Classes
                 {
                     // The emptiness check is repeated on the same argument, so only one test takes
                     // effect.
-                    if (!string.IsNullOrEmpty(QuestionName) && !string.IsNullOrEmpty(QuestionName))
+                    if (!string.IsNullOrEmpty(QuestionName))
                     {
                         QuestionName = UtilityFunctions.MakeGoodFileName(QuestionName);
                         SaveFolder = Path.Combine(SaveFolder, QuestionName);
@@ -2489,7 +2489,7 @@ namespace TalveRa.JalbeTec.Classes
 
                 if (PSGlobals.AnswerImagePathByQID)
                 {
-                    if (!string.IsNullOrEmpty(QuestionID) && !string.IsNullOrEmpty(QuestionID))
+                    if (!string.IsNullOrEmpty(QuestionID))
                     {
                         QuestionID = UtilityFunctions.MakeGoodFileName(QuestionID);
                         SaveFolder = Path.Combine(SaveFolder, QuestionID);
@@ -2502,7 +2502,7 @@ namespace TalveRa.JalbeTec.Classes
 
                 if (PSGlobals.AnswerImagePathByRep)
                 {
-                    if (!string.IsNullOrEmpty(RepCode) && !string.IsNullOrEmpty(RepCode))
+                    if (!string.IsNullOrEmpty(RepCode))
                     {
                         RepCode = UtilityFunctions.MakeGoodFileName(RepCode);
                         if (!string.IsNullOrEmpty(RepType))
@@ -2520,7 +2520,7 @@ namespace TalveRa.JalbeTec.Classes
 
                 if (PSGlobals.AnswerImagePathByAccount)
                 {
-                    if (!string.IsNullOrEmpty(Account) && !string.IsNullOrEmpty(Account))
+                    if (!string.IsNullOrEmpty(Account))
                     {
                         Account = UtilityFunctions.MakeGoodFileName(Account);
                         SaveFolder = Path.Combine(SaveFolder, Account);
